@@ -108,7 +108,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLog1 != null)
                 {
-                    XLog1(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLog1(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLog2 != null)
                 {
-                    XLog2(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLog2(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -138,7 +138,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLog3 != null)
                 {
-                    XLog3(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLog3(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -153,7 +153,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLog4 != null)
                 {
-                    XLog4(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLog4(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLogErr != null)
                 {
-                    XLogErr(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLogErr(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -183,7 +183,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLogFlow1 != null)
                 {
-                    XLogFlow1(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLogFlow1(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -198,7 +198,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLogFlow2 != null)
                 {
-                    XLogFlow2(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLogFlow2(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }
@@ -213,7 +213,7 @@ namespace BrabeVik.PrintHelper
 
                 if (XLogFlow3 != null)
                 {
-                    XLogFlow3(sMessage, iCallingLineNumber, sCallingMethodName, sSourceFilePath);
+                    XLogFlow3(sMessage, iCallingLineNumber, sSourceFilePath, sCallingMethodName);
                 }
             }
         }

@@ -11,11 +11,8 @@ using Obrefen.Printers.Extensions.Common.Utility;
 
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.Networking.Connectivity;
 using Windows.ApplicationModel;
 using Windows.Devices.Enumeration;
-using Windows.ApplicationModel.AppService;
-using Windows.ApplicationModel.Background;
 
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;

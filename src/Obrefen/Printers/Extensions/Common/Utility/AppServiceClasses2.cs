@@ -25,7 +25,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 		protected Dictionary<string, Parameter> Args { get; set; } = new Dictionary<string, Parameter>();
 
 		//Utilitiy Function 
-		public object GetArgumentValueByName(string name)
+		public dynamic GetArgumentValueByName(string name)
 		{
 			if (Args.ContainsKey(name))
 			{

@@ -9,15 +9,12 @@ using System.Xml.Linq;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Security.Cryptography;
-using Windows.UI.Xaml.Media.Imaging;
 using Obrefen.Printers.Extensions.StoreApp.Utility.AppService;
 using Microsoft.Win32;
 
-using Obrefen.PDP;
 
 using Windows.Devices.Printers;
 using Obrefen.Printers.Extensions.StoreApp.Utility;
-using Obrefen.Printers.Extensions.Common.Utility.Appservice;
 using VoyagerDesktopUtilities.TelemetryUtility;
 
 using System.Collections; // For IDictionaryEnumerator
@@ -32,7 +29,6 @@ using System.Printing;
 
 using VoyagerDesktopUtilities.PrintTicketUtilities;
 using Microsoft.Samples.Printing.PrinterExtension; // For UnmanagedLibrary class
-using VoyagerDesktopUtilities.IpAddressUtility;
 
 namespace Obrefen.Printers.Extensions.Common.Utility
 {
@@ -404,7 +400,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                     var cache = new DefaultPrintTicketAndCapabilitiesCache(realPrinterName, fileNameFromPrinterName, timestampLastPdcCacheUpdate);
 
                     // Read in and check all the cache files already on disk
-                    cache.ReadFromDisk(followPartialWrite: true, checkCurrentValidity: false);
+                    cache.ReadFromDisk(true, false);
 
                     // Remove duplicates and too-old entries. At this point we've already read in anything already on disk, so all that remains is to apply current removals to that collection in memory,
                     // which will get written back to disk in the next step
@@ -433,7 +429,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
                             BrabeVik.PrintHelper.Logging.Log3("Writing current User Defaults PrintTicket to cache: " + userDefaultsXmlPt.GetPrintTicketAsXmlString(false));
 
-                            orig.UpdateCacheOnDisk(userDefaultsXmlPt.GetPrintTicketAsXmlString(allowNonSpecCompliantDriverExtBpiOutput: true));
+                            orig.UpdateCacheOnDisk(userDefaultsXmlPt.GetPrintTicketAsXmlString(prettyPrintedXml: true));
                         }
                         else
                         {
@@ -624,7 +620,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
             try
             {
-                var cert = CacCard.Utils.CacUtility.GetCurrentUserCertificateFromSmartCard();
+                var cert = CacUtility.GetCurrentUserCertificateFromSmartCard();
                 userName = cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.UpnName, false);
                 var _findpos = userName.ToString().IndexOf("@");
                 if (_findpos > 0)
@@ -632,7 +628,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                     userName = userName.ToString().Substring(0, _findpos);
                 }
 
-                domainName = CacCard.Utils.CacUtility.GetSubjectDomainNameComponent(cert);
+                domainName = CacUtility.GetSubjectDomainNameComponent(cert);
             }
             catch
             {

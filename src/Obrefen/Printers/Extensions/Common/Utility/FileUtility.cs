@@ -832,7 +832,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         /// </summary>
         public static string MakeSafeFileNameFromPrinterName(string printerName)
         {
-            return PrinterNameUtilities.MakeSafeFileNameFromPrinterName(printerName);
+            return ConversionUtilities.ConvertPrinterNameToSafeFileName(printerName);
         }
         #endregion
 

@@ -1,11 +1,8 @@
 using System;
 using System.Xml.Linq;
 
-using Obrefen.Printers.Extensions.Engine;
 
-using Obrefen.Printers.Extensions.StoreApp.Collections;
 using Obrefen.Printers.Extensions.StoreApp.Devices;
-using Obrefen.Printers.Extensions.StoreApp.Diagnostics;
 
 using Windows.Storage;
 

@@ -3,7 +3,6 @@ using System.IO;
 using Windows.Storage;
 using System.Runtime.CompilerServices;
 using BrabeVik.PrintHelper;
-using Windows.System.Threading;
 
 namespace Obrefen.Printers.Extensions.StoreApp.Utility
 {

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Timers;
-using Windows.ApplicationModel.AppService;
-using Windows.ApplicationModel.Background;
 using Windows.Storage;
 using Windows.System;
 using Obrefen.Printers.Extensions.Common.Utility;
