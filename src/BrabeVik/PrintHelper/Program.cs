@@ -145,13 +145,14 @@ namespace BrabeVik.PrintHelper
                         // Each request runs on its own pool task so the read loop can go straight
                         // back to waiting on the pipe. Several requests may therefore be in
                         // progress at once, and their responses can go back in any order.
+                        // The task is registered here, before it is queued, so that a quit
+                        // message read next still waits for it; it unregisters in the finally
+                        // block. This keeps the count used by
+                        // WaitForAllBackgroundWorkerTasksToComplete balanced even when
+                        // ProcessRequestPacket throws.
+                        BackgroundWorkerTaskSynchronization.BackgroundWorkerTaskIsStarting();
                         var _ = Task.Run(() =>
                         {
-                            // The task registers itself before any work and unregisters in the
-                            // finally block. This keeps the count used by
-                            // WaitForAllBackgroundWorkerTasksToComplete balanced even when
-                            // ProcessRequestPacket throws.
-                            BackgroundWorkerTaskSynchronization.BackgroundWorkerTaskIsStarting();
                             try
                             {
                                 // Start a new background worker task that will process this request

@@ -328,7 +328,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 {
                     if (sType == "messagebox")
                     {
-                        System.Windows.MessageBox.Show("Attach debugger now, then hit OK.", sAppName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly);
+                        ShowAttachDebuggerMessageBox(sAppName);
                     }
                     else if (sType == REGDEFAULT_TYPE)
                     {
@@ -336,6 +336,13 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                     }
                 }
             }
+        }
+
+        // WPF's MessageBox sits in a method of its own, so that PresentationFramework is loaded only
+        // when the "messagebox" prompt is asked for.
+        private static void ShowAttachDebuggerMessageBox(String sAppName)
+        {
+            System.Windows.MessageBox.Show("Attach debugger now, then hit OK.", sAppName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly);
         }
     }
 }
