@@ -71,12 +71,15 @@ static size_t utf8_to_utf16(const char *in, uint16_t *out, size_t cch)
 {
     size_t n = 0;
     const unsigned char *s = (const unsigned char *)in;
-    while (*s && n + 2 < cch) {
+    while (*s && n + 1 < cch) {
         uint32_t c = *s++;
         if (c >= 0xF0) { c = ((c & 0x07) << 18) | ((s[0] & 0x3F) << 12) | ((s[1] & 0x3F) << 6) | (s[2] & 0x3F); s += 3; }
         else if (c >= 0xE0) { c = ((c & 0x0F) << 12) | ((s[0] & 0x3F) << 6) | (s[1] & 0x3F); s += 2; }
         else if (c >= 0xC0) { c = ((c & 0x1F) << 6) | (s[0] & 0x3F); s += 1; }
-        if (c >= 0x10000) { c -= 0x10000; out[n++] = 0xD800 + (c >> 10); out[n++] = 0xDC00 + (c & 0x3FF); }
+        if (c >= 0x10000) {
+            if (n + 2 >= cch) break;
+            c -= 0x10000; out[n++] = 0xD800 + (c >> 10); out[n++] = 0xDC00 + (c & 0x3FF);
+        }
         else out[n++] = (uint16_t)c;
     }
     out[n] = 0;
