@@ -256,7 +256,7 @@ namespace BrabeVik.PrintHelper
                 // becomes "0x80070057".
                 exceptionHResult = "0x" + e.HResult.ToString("X8");
                 exceptionSource = e.Source;
-                exceptionTargetSite = e.TargetSite.ToString();
+                exceptionTargetSite = e.TargetSite?.ToString();
                 exceptionStackTrace = e.StackTrace;
 
                 if (e.InnerException != null)
@@ -265,7 +265,7 @@ namespace BrabeVik.PrintHelper
                     innerExceptionType = e.InnerException.GetType().ToString();
                     innerExceptionHResult = "0x" + e.InnerException.HResult.ToString("X8");
                     innerExceptionSource = e.InnerException.Source;
-                    innerExceptionTargetSite = e.InnerException.TargetSite.ToString();
+                    innerExceptionTargetSite = e.InnerException.TargetSite?.ToString();
                     innerExceptionStackTrace = e.InnerException.StackTrace;
                 }
 
