@@ -39,6 +39,12 @@ namespace Windows.Devices.Enumeration
         public static IAsyncOperation<IReadOnlyList<DeviceInformation>> FindAllAsync(string aqsFilter) =>
             AsyncOperation.Run<IReadOnlyList<DeviceInformation>>(() => QueueNames(aqsFilter).Select(n => new DeviceInformation(n)).ToList());
 
+        public static IAsyncOperation<DeviceInformation> CreateFromIdAsync(string deviceId) => AsyncOperation.Run(() =>
+        {
+            string queueName = QueueNames(PrinterInterfaceClass).FirstOrDefault(n => new DeviceInformation(n).Id == deviceId);
+            return queueName != null ? new DeviceInformation(queueName) : throw new ArgumentException("Element not found.", nameof(deviceId));
+        });
+
         public static DeviceWatcher CreateWatcher(string aqsFilter, IEnumerable<string> additionalProperties, DeviceInformationKind kind) => new DeviceWatcher(aqsFilter);
     }
 
