@@ -26,6 +26,7 @@ namespace PrintHelper.Tests
             Assert.Equal("none", missing.GetReturnVariableValueByName("CurrentValue"));
             Assert.Equal(new[] { "Name=Value", "Other=Text" }, ((string)values.GetReturnVariableValueByName("Values")).Split('|').OrderBy(v => v));
             Assert.Throws<ArgumentException>(() => Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_BOGUS"), ("SubkeyName", "x")));
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\PrintHelperTests");
         }
 
         [Fact]

@@ -52,13 +52,20 @@ namespace PrintHelper.Tests
                 }
                 var package = Windows.ApplicationModel.Package.Current.Id;
 
-                var office = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "Microsoft Word - Report.docx"), ("IpOrHostName", "localhost"), ("SrcAppName", "splwow64.exe"));
-                var own = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "untitled"), ("IpOrHostName", "localhost"), ("SrcAppName", package.Name + ".exe"));
+                try
+                {
+                    var office = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "Microsoft Word - Report.docx"), ("IpOrHostName", "localhost"), ("SrcAppName", "splwow64.exe"));
+                    var own = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "untitled"), ("IpOrHostName", "localhost"), ("SrcAppName", package.Name + ".exe"));
 
-                Assert.Equal((word, "1.0.0.1", "MicrosoftOffice"), ((string)office.GetReturnVariableValueByName("ClientAppFilespec"),
-                    (string)office.GetReturnVariableValueByName("ClientAppVersion"), (string)office.GetReturnVariableValueByName("ClientAppType")));
-                Assert.False(string.IsNullOrEmpty((string)office.GetReturnVariableValueByName("ClientOSEdition")));
-                Assert.Equal($"{package.Version.Major}.{package.Version.Minor}.{package.Version.Build}.{package.Version.Revision}", own.GetReturnVariableValueByName("ClientAppVersion"));
+                    Assert.Equal((word, "1.0.0.1", "MicrosoftOffice"), ((string)office.GetReturnVariableValueByName("ClientAppFilespec"),
+                        (string)office.GetReturnVariableValueByName("ClientAppVersion"), (string)office.GetReturnVariableValueByName("ClientAppType")));
+                    Assert.False(string.IsNullOrEmpty((string)office.GetReturnVariableValueByName("ClientOSEdition")));
+                    Assert.Equal($"{package.Version.Major}.{package.Version.Minor}.{package.Version.Build}.{package.Version.Revision}", own.GetReturnVariableValueByName("ClientAppVersion"));
+                }
+                finally
+                {
+                    RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WINWORD.EXE");
+                }
             }
         }
 
