@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's package identity, app instances, resources and system profile:
 // answered from the running program and this machine; instance keys are files under PRINTHELPER_APPDATA.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -121,10 +122,15 @@ namespace Windows.ApplicationModel.Resources.Core
     {
         private sealed class QualifierMap : IObservableMap<string, string>
         {
+            private readonly Dictionary<string, string> _values = new Dictionary<string, string>
+            {
+                ["LayoutDirection"] = CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft ? "RTL" : "LTR"
+            };
+
             public string this[string key]
             {
-                get => key == "LayoutDirection" ? (CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft ? "RTL" : "LTR") : null;
-                set => throw new NotSupportedException();
+                get => _values.TryGetValue(key, out string value) ? value : null;
+                set => _values[key] = value;
             }
         }
 
