@@ -10,6 +10,8 @@
  * Status values returned by the spooler and SNMP exports:
  *   0 success, 1 no such queue or agent, 2 wrong community, 3 no such OID, 4 wrong data type,
  *   5 bad value, 6 I/O error.
+ * GetUserDefaultUILanguage (Kernel32.dll, mapped here by PrintHelper.exe.config) answers the user's UI
+ * language id from the locale: LC_ALL, else LC_MESSAGES, else LANG.
  * EnumerateFormsDatabase returns the number of forms, or -1 for a queue that does not exist.
  * Strings are UTF-16 (LPWStr) for the spooler and SNMP exports and ANSI (LPStr) for the log exports.
  */
@@ -319,4 +321,36 @@ EXPORT int SnmpSetValueByType(const uint16_t *ipOrHostname, const uint16_t *oid,
         return status != ST_OK ? status : ST_NO_SUCH_OID;
     }
     return rename(tempPath, path) == 0 ? ST_OK : ST_IO_ERROR;
+}
+
+/* ---- Kernel32 ---- */
+
+static const struct { const char *code; uint16_t primary; } g_languages[] = {
+    { "ar", 1 }, { "bg", 2 }, { "ca", 3 }, { "zh", 4 }, { "cs", 5 }, { "da", 6 }, { "de", 7 }, { "el", 8 }, { "en", 9 },
+    { "es", 10 }, { "fi", 11 }, { "fr", 12 }, { "he", 13 }, { "hu", 14 }, { "it", 16 }, { "ja", 17 }, { "ko", 18 },
+    { "nl", 19 }, { "nb", 20 }, { "nn", 20 }, { "no", 20 }, { "pl", 21 }, { "pt", 22 }, { "ro", 24 }, { "ru", 25 },
+    { "hr", 26 }, { "sv", 29 }, { "tr", 31 }, { "uk", 34 },
+};
+
+#define SUBLANG_DEFAULT 1
+#define MAKELANGID(primary, sub) ((uint16_t)(((sub) << 10) | (primary)))
+
+/* Languages not in the table answer LANG_NEUTRAL; C, POSIX or no locale answers en-US. */
+EXPORT uint16_t GetUserDefaultUILanguage(void)
+{
+    const char *names[] = { "LC_ALL", "LC_MESSAGES", "LANG" }, *locale = NULL;
+    for (size_t i = 0; i < 3 && (!locale || !*locale); i++) locale = getenv(names[i]);
+    if (!locale || !*locale || strcmp(locale, "C") == 0 || strncmp(locale, "C.", 2) == 0 || strcmp(locale, "POSIX") == 0)
+        return MAKELANGID(9, SUBLANG_DEFAULT);
+
+    if (strncmp(locale, "zh_TW", 5) == 0) return MAKELANGID(4, 1);
+    if (strncmp(locale, "zh_CN", 5) == 0) return MAKELANGID(4, 2);
+    if (strncmp(locale, "zh_HK", 5) == 0) return MAKELANGID(4, 3);
+    if (strncmp(locale, "zh_SG", 5) == 0) return MAKELANGID(4, 4);
+    size_t length = strcspn(locale, "_.@");
+    for (size_t i = 0; i < sizeof g_languages / sizeof g_languages[0]; i++) {
+        if (strlen(g_languages[i].code) == length && strncmp(locale, g_languages[i].code, length) == 0)
+            return MAKELANGID(g_languages[i].primary, SUBLANG_DEFAULT);
+    }
+    return MAKELANGID(0, SUBLANG_DEFAULT);
 }

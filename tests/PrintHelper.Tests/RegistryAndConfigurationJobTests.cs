@@ -11,22 +11,21 @@ namespace PrintHelper.Tests
         [Fact]
         public void RegistryJobsReadMonosRegistryAndRefuseAnUnknownRoot()
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\PrintHelperTests\Registry"))
+            using (var key = new SavedRegistryValue(Registry.CurrentUser, @"Software\PrintHelperTests\Registry", "Name"))
             {
-                key.SetValue("Name", "Value");
-                key.SetValue("Count", 7, RegistryValueKind.DWord);
-                key.SetValue("Other", "Text");
+                key.Key.SetValue("Name", "Value");
+                key.Key.SetValue("Count", 7, RegistryValueKind.DWord);
+                key.Key.SetValue("Other", "Text");
+
+                var read = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"), ("ValueName", "Count"), ("DefaultValue", "none"));
+                var missing = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"\Software\PrintHelperTests\Registry"), ("ValueName", "Absent"), ("DefaultValue", "none"));
+                var values = Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"));
+
+                Assert.Equal(7, read.GetReturnVariableValueByName("CurrentValue"));
+                Assert.Equal("none", missing.GetReturnVariableValueByName("CurrentValue"));
+                Assert.Equal(new[] { "Name=Value", "Other=Text" }, ((string)values.GetReturnVariableValueByName("Values")).Split('|').OrderBy(v => v));
+                Assert.Throws<ArgumentException>(() => Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_BOGUS"), ("SubkeyName", "x")));
             }
-
-            var read = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"), ("ValueName", "Count"), ("DefaultValue", "none"));
-            var missing = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"\Software\PrintHelperTests\Registry"), ("ValueName", "Absent"), ("DefaultValue", "none"));
-            var values = Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"));
-
-            Assert.Equal(7, read.GetReturnVariableValueByName("CurrentValue"));
-            Assert.Equal("none", missing.GetReturnVariableValueByName("CurrentValue"));
-            Assert.Equal(new[] { "Name=Value", "Other=Text" }, ((string)values.GetReturnVariableValueByName("Values")).Split('|').OrderBy(v => v));
-            Assert.Throws<ArgumentException>(() => Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_BOGUS"), ("SubkeyName", "x")));
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\PrintHelperTests");
         }
 
         [Fact]

@@ -46,14 +46,11 @@ namespace PrintHelper.Tests
             {
                 string word = appData.File("WINWORD.EXE");
                 File.Copy(typeof(AppServiceMethods).Assembly.Location, word);
-                using (RegistryKey appPath = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WINWORD.EXE"))
-                {
-                    appPath.SetValue("", word);
-                }
                 var package = Windows.ApplicationModel.Package.Current.Id;
 
-                try
+                using (var appPath = new SavedRegistryValue(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32), @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WINWORD.EXE", ""))
                 {
+                    appPath.Key.SetValue("", word);
                     var office = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "Microsoft Word - Report.docx"), ("IpOrHostName", "localhost"), ("SrcAppName", "splwow64.exe"));
                     var own = Jobs.Run("UpdateAccessRestrictedTelemetryPropertyValueCache", ("JobTitle", "untitled"), ("IpOrHostName", "localhost"), ("SrcAppName", package.Name + ".exe"));
 
@@ -62,10 +59,6 @@ namespace PrintHelper.Tests
                     Assert.False(string.IsNullOrEmpty((string)office.GetReturnVariableValueByName("ClientOSEdition")));
                     Assert.Equal($"{package.Version.Major}.{package.Version.Minor}.{package.Version.Build}.{package.Version.Revision}", own.GetReturnVariableValueByName("ClientAppVersion"));
                 }
-                finally
-                {
-                    RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WINWORD.EXE");
-                }
             }
         }
 
@@ -73,16 +66,36 @@ namespace PrintHelper.Tests
         public void OnlyTheOptOutValueOffStopsTelemetry()
         {
             using (new AppDataFolder())
-            using (RegistryKey optOut = Registry.CurrentUser.CreateSubKey(@"Software\Classes\Local Settings\Printers\PropertyBags\Manufacturers\Obrefen"))
+            using (RegistryKey optOut = Registry.CurrentUser.CreateSubKey(AppDataFolder.OptOutKey))
             {
                 Assert.False(TelemetryUtility.IsTelemetryAllowedAtAll);
-                TelemetryUtility.TrackTraceIfAllowed(999, new InvalidOperationException("not sent"));
-
                 optOut.SetValue("ShareDiagnosticDataUser", "OFF");
                 Assert.False(TelemetryUtility.IsTelemetryAllowedAtAll);
                 optOut.SetValue("ShareDiagnosticDataUser", "no");
                 Assert.True(TelemetryUtility.IsTelemetryAllowedAtAll);
-                optOut.SetValue("ShareDiagnosticDataUser", "off");
+            }
+        }
+
+        [Fact]
+        public void TheTraceOfAFailedConnectReachesTheCollectorUnlessTheUserOptedOut()
+        {
+            using (new AppDataFolder())
+            using (var collector = new TraceCollector())
+            {
+                Windows.Storage.ApplicationData.Current.LocalSettings.Values["PrintHelperAdaptiveTimeout"] = 10;
+
+                int optedOutExitCode = collector.RunHelperWithNoPipe(7);
+                int tracesWhenOptedOut = collector.Traces.Count;
+                using (RegistryKey optOut = Registry.CurrentUser.CreateSubKey(AppDataFolder.OptOutKey))
+                {
+                    optOut.SetValue("ShareDiagnosticDataUser", "on");
+                }
+                int exitCode = collector.RunHelperWithNoPipe(7);
+
+                Assert.Equal((0, 0, 0), (optedOutExitCode, exitCode, tracesWhenOptedOut));
+                string trace = Assert.Single(collector.Traces);
+                Assert.Contains("\"message\":\"[#201] Exception Message=", trace);
+                Assert.Contains("InstanceNumber=7", trace);
             }
         }
     }

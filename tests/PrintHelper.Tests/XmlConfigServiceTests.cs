@@ -81,22 +81,16 @@ namespace PrintHelper.Tests
         public void ShowParseErrorsDecidesWhetherAMalformedConfigurationIsDisplayed()
         {
             using (var appData = new AppDataFolder())
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrefen\PrinterDriver\V5.0\Configuration"))
+            using (var showParseErrors = new SavedRegistryValue(Registry.LocalMachine, @"SOFTWARE\Obrefen\PrinterDriver\V5.0\Configuration", "ShowParseErrors"))
             {
                 File.WriteAllText(appData.File("CommonConfiguration.xml"), "<Configuration><Feature");
-                key.DeleteValue("ShowParseErrors", false);
+                showParseErrors.Key.DeleteValue("ShowParseErrors", false);
                 bool absent = (bool)Jobs.Run("IsShowParseErrorsForXmlConfig").GetReturnVariableValueByName("Result");
-                key.SetValue("ShowParseErrors", 1, RegistryValueKind.DWord);
-                try
-                {
-                    Assert.False(absent);
-                    Assert.Equal(true, Jobs.Run("IsShowParseErrorsForXmlConfig").GetReturnVariableValueByName("Result"));
-                    Assert.Equal("yes", Jobs.Run("ReadXMLConfigurationProperties", ("FilePath", appData.File("CommonConfiguration.xml"))).GetReturnVariableValueByName("DisplayXmlConfigParsingError"));
-                }
-                finally
-                {
-                    key.DeleteValue("ShowParseErrors", false);
-                }
+                showParseErrors.Key.SetValue("ShowParseErrors", 1, RegistryValueKind.DWord);
+
+                Assert.False(absent);
+                Assert.Equal(true, Jobs.Run("IsShowParseErrorsForXmlConfig").GetReturnVariableValueByName("Result"));
+                Assert.Equal("yes", Jobs.Run("ReadXMLConfigurationProperties", ("FilePath", appData.File("CommonConfiguration.xml"))).GetReturnVariableValueByName("DisplayXmlConfigParsingError"));
             }
         }
     }

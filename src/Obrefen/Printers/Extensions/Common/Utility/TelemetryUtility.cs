@@ -516,6 +516,8 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 return;
             }
 
+            // Registered like a request's task, so that the helper's exit paths wait for the trace to be sent.
+            BackgroundWorkerTaskSynchronization.BackgroundWorkerTaskIsStarting();
             var task = Task.Run(() =>
             {
                 try
@@ -546,6 +548,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 catch (Exception e)
                 {
                     ObrefenDebug.Assert(false, $"Telemetry Trace could not be sent: {e.Message}", "false");
+                }
+                finally
+                {
+                    BackgroundWorkerTaskSynchronization.BackgroundWorkerTaskIsCompleted();
                 }
 
                 return;
