@@ -58,7 +58,8 @@ namespace StoreApp
         internal static (StoreAppPipeServer pipe, Process printHelper, int instanceNumber) LaunchPrintHelper()
         {
             int instanceNumber = PrintHelperNamedPipeManagerBase.ClaimFirstAvailableInstanceNumberFromPool_MustCallFromMain();
-            string packageSid = "S-1-15-2-" + (uint)Environment.UserName.GetHashCode();
+            // Each app data folder is its own package, with its own pipes.
+            string packageSid = "S-1-15-2-" + (uint)ApplicationData.Current.LocalFolder.Path.GetHashCode();
             ApplicationData.Current.LocalSettings.Values["PackageSid"] = packageSid;
             ApplicationData.Current.LocalSettings.Values["PrintHelperAdaptiveTimeout"] = 30;
 

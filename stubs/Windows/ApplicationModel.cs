@@ -53,17 +53,13 @@ namespace Windows.ApplicationModel
         {
             string path = Path.Combine(StandIn.Folder("Instances"), key);
             int self = Process.GetCurrentProcess().Id;
-            using (var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (StandIn.Lock(path))
             {
-                var reader = new StreamReader(file);
-                if (int.TryParse(reader.ReadToEnd(), out int owner) && owner != self && IsAlive(owner))
+                if (File.Exists(path) && int.TryParse(File.ReadAllText(path), out int owner) && owner != self && IsAlive(owner))
                 {
                     return new AppInstance(false);
                 }
-                file.SetLength(0);
-                var writer = new StreamWriter(file);
-                writer.Write(self);
-                writer.Flush();
+                File.WriteAllText(path, self.ToString());
                 return new AppInstance(true);
             }
         }

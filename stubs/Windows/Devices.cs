@@ -6,15 +6,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
 
 namespace Windows.Devices.Enumeration
 {
-    public enum DeviceInformationKind { Unknown = 0, DeviceInterface = 1 }
-    public enum DeviceWatcherStatus { Created = 0, Started = 1, EnumerationCompleted = 2, Stopping = 3, Stopped = 4, Aborted = 5 }
+    public enum DeviceInformationKind { DeviceInterface = 1 }
+    public enum DeviceWatcherStatus { Created = 0, Started = 1, EnumerationCompleted = 2 }
 
     public sealed class DeviceInformation
     {
@@ -54,7 +53,10 @@ namespace Windows.Devices.Enumeration
         public string Id { get; }
     }
 
-    /// <summary>Reports the queues that exist, then EnumerationCompleted, then Added/Removed as queue folders come and go.</summary>
+    /// <summary>
+    /// Reports the queues that exist, then EnumerationCompleted, then Added/Removed as queue folders come and go,
+    /// and Updated when a queue's device properties change (its Port.txt is written).
+    /// </summary>
     public sealed class DeviceWatcher
     {
         private readonly string _aqsFilter;
@@ -76,17 +78,22 @@ namespace Windows.Devices.Enumeration
 
         private void Watch()
         {
-            var known = new List<string>();
+            var known = new Dictionary<string, DateTime>();
             while (true)
             {
-                List<string> now = DeviceInformation.QueueNames(_aqsFilter);
-                foreach (string name in now.Except(known))
+                Dictionary<string, DateTime> now = DeviceInformation.QueueNames(_aqsFilter)
+                    .ToDictionary(name => name, name => File.GetLastWriteTimeUtc(Path.Combine(DeviceInformation.SpoolerFolder, name, "Port.txt")));
+                foreach (string name in now.Keys.Except(known.Keys))
                 {
                     Added?.Invoke(this, new DeviceInformation(name));
                 }
-                foreach (string name in known.Except(now))
+                foreach (string name in known.Keys.Except(now.Keys))
                 {
                     Removed?.Invoke(this, new DeviceInformationUpdate(new DeviceInformation(name).Id));
+                }
+                foreach (string name in now.Keys.Where(name => known.TryGetValue(name, out DateTime portWritten) && portWritten != now[name]))
+                {
+                    Updated?.Invoke(this, new DeviceInformationUpdate(new DeviceInformation(name).Id));
                 }
                 known = now;
                 if (Status == DeviceWatcherStatus.Started)
@@ -102,7 +109,7 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Printers
 {
-    public enum PageConfigurationSource { PrintJobConfiguration = 0, Driver = 1 }
+    public enum PageConfigurationSource { Driver = 1 }
 
     public sealed class PageConfigurationSettings
     {

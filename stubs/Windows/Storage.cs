@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
-using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.Storage.FileProperties;
@@ -14,8 +13,8 @@ using Windows.Storage.Search;
 
 namespace Windows.Storage
 {
-    public enum CreationCollisionOption { GenerateUniqueName = 0, ReplaceExisting = 1, FailIfExists = 2, OpenIfExists = 3 }
-    public enum NameCollisionOption { GenerateUniqueName = 0, ReplaceExisting = 1, FailIfExists = 2 }
+    public enum CreationCollisionOption { GenerateUniqueName = 0, ReplaceExisting = 1, OpenIfExists = 3 }
+    public enum NameCollisionOption { ReplaceExisting = 1 }
     public enum StorageDeleteOption { Default = 0, PermanentDelete = 1 }
 
     public interface IStorageItem
@@ -36,19 +35,44 @@ namespace Windows.Storage
                 string root = Environment.GetEnvironmentVariable("PRINTHELPER_APPDATA");
                 if (string.IsNullOrEmpty(root))
                 {
-                    root = global::System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "PrintHelper");
+                    root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "PrintHelper");
                 }
                 return Directory.CreateDirectory(root).FullName;
             }
         }
 
         internal static string Folder(params string[] parts) =>
-            Directory.CreateDirectory(global::System.IO.Path.Combine(new[] { Root }.Concat(parts).ToArray())).FullName;
+            Directory.CreateDirectory(Path.Combine(new[] { Root }.Concat(parts).ToArray())).FullName;
+
+        /// <summary>
+        /// A lock that holds across processes (Mono does not enforce FileShare.None between them): the file
+        /// "&lt;path&gt;.lock", created only if absent and removed when disposed. One left by a process that ended
+        /// while holding it is taken over after 10 s.
+        /// </summary>
+        internal static FileStream Lock(string path)
+        {
+            string lockPath = path + ".lock";
+            while (true)
+            {
+                try
+                {
+                    return new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+                }
+                catch (IOException)
+                {
+                    if (DateTime.UtcNow - File.GetLastWriteTimeUtc(lockPath) > TimeSpan.FromSeconds(10) && File.Exists(lockPath))
+                    {
+                        File.Delete(lockPath);
+                    }
+                    Thread.Sleep(10);
+                }
+            }
+        }
 
         internal static string UniqueName(string folder, string name)
         {
-            string baseName = global::System.IO.Path.GetFileNameWithoutExtension(name), ext = global::System.IO.Path.GetExtension(name);
-            for (int i = 2; File.Exists(global::System.IO.Path.Combine(folder, name)) || Directory.Exists(global::System.IO.Path.Combine(folder, name)); i++)
+            string baseName = Path.GetFileNameWithoutExtension(name), ext = Path.GetExtension(name);
+            for (int i = 2; File.Exists(Path.Combine(folder, name)) || Directory.Exists(Path.Combine(folder, name)); i++)
             {
                 name = $"{baseName} ({i}){ext}";
             }
@@ -74,20 +98,20 @@ namespace Windows.Storage
     internal sealed class PersistedPropertySet : IPropertySet
     {
         private static readonly DataContractSerializer Serializer = new DataContractSerializer(typeof(ValueSet));
-        private static string FilePath => global::System.IO.Path.Combine(StandIn.Root, "LocalSettings.xml");
+        private static string FilePath => Path.Combine(StandIn.Root, "LocalSettings.xml");
 
         public object this[string key]
         {
             get
             {
-                using (var mutex = Lock())
+                using (StandIn.Lock(FilePath))
                 {
                     return Load().TryGetValue(key, out object value) ? value : null;
                 }
             }
             set
             {
-                using (var mutex = Lock())
+                using (StandIn.Lock(FilePath))
                 {
                     ValueSet values = Load();
                     if (value == null) values.Remove(key); else values[key] = value;
@@ -111,21 +135,6 @@ namespace Windows.Storage
             }
         }
 
-        private static FileStream Lock()
-        {
-            string lockPath = FilePath + ".lock";
-            for (int attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                }
-                catch (IOException) when (attempt < 200)
-                {
-                    Thread.Sleep(10);
-                }
-            }
-        }
     }
 
     public sealed class StorageFolder : IStorageFolder
@@ -142,7 +151,6 @@ namespace Windows.Storage
             {
                 switch (options)
                 {
-                    case CreationCollisionOption.FailIfExists: throw new IOException($"Cannot create a folder when that folder already exists: {path}");
                     case CreationCollisionOption.ReplaceExisting: Directory.Delete(path, true); break;
                     case CreationCollisionOption.GenerateUniqueName: path = global::System.IO.Path.Combine(Path, StandIn.UniqueName(Path, desiredName)); break;
                 }
@@ -157,7 +165,6 @@ namespace Windows.Storage
             {
                 switch (options)
                 {
-                    case CreationCollisionOption.FailIfExists: throw new IOException($"Cannot create a file when that file already exists: {path}");
                     case CreationCollisionOption.OpenIfExists: return new StorageFile(path);
                     case CreationCollisionOption.GenerateUniqueName: path = global::System.IO.Path.Combine(Path, StandIn.UniqueName(Path, desiredName)); break;
                 }
@@ -199,13 +206,13 @@ namespace Windows.Storage
         });
 
         public IAsyncAction RenameAsync(string desiredName, NameCollisionOption option) =>
-            AsyncAction.Run(() => Path = MoveTo(global::System.IO.Path.GetDirectoryName(Path), desiredName, option, move: true));
+            AsyncAction.Run(() => Path = MoveTo(global::System.IO.Path.GetDirectoryName(Path), desiredName, move: true));
 
         public IAsyncOperation<StorageFile> CopyAsync(IStorageFolder destinationFolder, string desiredNewName, NameCollisionOption option) =>
-            AsyncOperation.Run(() => new StorageFile(MoveTo(destinationFolder.Path, desiredNewName, option, move: false)));
+            AsyncOperation.Run(() => new StorageFile(MoveTo(destinationFolder.Path, desiredNewName, move: false)));
 
         public IAsyncAction MoveAsync(IStorageFolder destinationFolder, string desiredNewName, NameCollisionOption option) =>
-            AsyncAction.Run(() => Path = MoveTo(destinationFolder.Path, desiredNewName, option, move: true));
+            AsyncAction.Run(() => Path = MoveTo(destinationFolder.Path, desiredNewName, move: true));
 
         public IAsyncAction CopyAndReplaceAsync(IStorageFile fileToReplace) => AsyncAction.Run(() => File.Copy(Path, fileToReplace.Path, true));
 
@@ -218,11 +225,9 @@ namespace Windows.Storage
 
         public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync() => AsyncOperation.Run(() => new BasicProperties((ulong)new FileInfo(Path).Length));
 
-        private string MoveTo(string folder, string name, NameCollisionOption option, bool move)
+        private string MoveTo(string folder, string name, bool move)
         {
-            if (option == NameCollisionOption.GenerateUniqueName) name = StandIn.UniqueName(folder, name);
             string target = global::System.IO.Path.Combine(folder, name);
-            if (File.Exists(target) && option == NameCollisionOption.FailIfExists) throw new IOException($"Cannot create a file when that file already exists: {target}");
             File.Copy(Path, target, true);
             if (move && target != Path) File.Delete(Path);
             return target;
@@ -294,9 +299,9 @@ namespace Windows.Storage.FileProperties
 
 namespace Windows.Storage.Search
 {
-    public enum CommonFileQuery { DefaultQuery = 0, OrderByName = 1, OrderByTitle = 2, OrderByMusicProperties = 3, OrderBySearchRank = 4, OrderByDate = 5 }
-    public enum FolderDepth { Shallow = 0, Deep = 1 }
-    public enum IndexerOption { UseIndexerWhenAvailable = 0, OnlyUseIndexer = 1, DoNotUseIndexer = 2 }
+    public enum CommonFileQuery { OrderBySearchRank = 4 }
+    public enum FolderDepth { Shallow = 0 }
+    public enum IndexerOption { UseIndexerWhenAvailable = 0 }
 
     public struct SortEntry
     {
@@ -323,8 +328,11 @@ namespace Windows.Storage.Search
 
         internal IEnumerable<FileInfo> Apply(string folder)
         {
-            var files = new DirectoryInfo(folder).GetFiles("*", FolderDepth == FolderDepth.Deep ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
-                .Where(f => _fileTypeFilter.Count == 0 || _fileTypeFilter.Contains(f.Extension.ToLowerInvariant()));
+            // The one search filter that the code uses: "System.DateCreated:<date", the date in the current culture's short format.
+            const string CreatedBefore = "System.DateCreated:<";
+            DateTime createdBefore = string.IsNullOrEmpty(UserSearchFilter) ? DateTime.MaxValue : DateTime.Parse(UserSearchFilter.Substring(CreatedBefore.Length));
+            var files = new DirectoryInfo(folder).GetFiles()
+                .Where(f => (_fileTypeFilter.Count == 0 || _fileTypeFilter.Contains(f.Extension.ToLowerInvariant())) && f.CreationTime < createdBefore);
             IOrderedEnumerable<FileInfo> ordered = null;
             foreach (SortEntry entry in SortOrder)
             {

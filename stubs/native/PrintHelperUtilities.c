@@ -150,6 +150,21 @@ EXPORT int DetermineActionForFailedAssertionExternImpl(const char *condition, co
 
 /* ---- Spooler ---- */
 
+/* Copies in to out with &, <, > and " as XML entities; out holds 6 bytes for each byte of in. */
+static void xml_escape(const char *in, char *out)
+{
+    for (; *in; in++) {
+        switch (*in) {
+        case '&': out = stpcpy(out, "&amp;"); break;
+        case '<': out = stpcpy(out, "&lt;"); break;
+        case '>': out = stpcpy(out, "&gt;"); break;
+        case '"': out = stpcpy(out, "&quot;"); break;
+        default: *out++ = *in;
+        }
+    }
+    *out = 0;
+}
+
 EXPORT int EnumerateFormsDatabase(const uint16_t *printerName, int includeBuiltInForms, int includePrinterForms,
                                   uint16_t **formDataXml, uint32_t *sizeInCharsOut)
 {
@@ -174,11 +189,12 @@ EXPORT int EnumerateFormsDatabase(const uint16_t *printerName, int includeBuiltI
     data_path(path, sizeof path, "Spooler", queue, "Forms.txt");
     FILE *f = includePrinterForms ? fopen(path, "r") : NULL;
     while (f && fgets(line, sizeof line, f)) {
-        char name[512];
+        char name[512], escaped[6 * 512];
         int width, height;
         if (sscanf(line, "%511[^,],%d,%d", name, &width, &height) != 3) continue;
-        if (capacity - used < 2048) xml = realloc(xml, capacity *= 2);
-        used += snprintf(xml + used, capacity - used, "<Form Name=\"%s\" Width=\"%d\" Height=\"%d\" Source=\"Printer\"/>", name, width, height);
+        xml_escape(name, escaped);
+        if (capacity - used < 4096) xml = realloc(xml, capacity *= 2);
+        used += snprintf(xml + used, capacity - used, "<Form Name=\"%s\" Width=\"%d\" Height=\"%d\" Source=\"Printer\"/>", escaped, width, height);
         count++;
     }
     if (f) fclose(f);

@@ -22,13 +22,15 @@ namespace PrintHelper.Tests
             new DefaultPrintTicketAndCapabilitiesCache(printer, FileUtility.MakeSafeFileNameFromPrinterName(printer), pdcTimestamp);
 
         [Fact]
-        public async Task TheUpdateJobsStepsCacheTheThreeDocumentsForTheNextReader()
+        public async Task TheUpdateJobsStepsReplaceADamagedCacheAndCacheTheThreeDocumentsForTheNextReader()
         {
-            using (new AppDataFolder())
+            using (var appData = new AppDataFolder())
             {
                 var pdcTimestamp = new DateTime(2026, 12, 1);
                 var cache = DefaultCache(@"\\server\Office", pdcTimestamp);
-                cache.ReadFromDisk(true, false);
+                Directory.CreateDirectory(appData.File("LocalCache"));
+                File.WriteAllText(appData.File("LocalCache", cache.GetCacheFileName()), "<ArrayOfCacheEntry><CacheEntry><Key>");
+                Assert.False(cache.ReadFromDisk(true, false));
                 cache.PurgeStaleCacheEntries();
                 cache.UpdateCacheOnDisk(pdcTimestamp, UserTicket, PrinterTicket, Capabilities);
 

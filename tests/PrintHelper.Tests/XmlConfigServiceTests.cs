@@ -14,6 +14,9 @@ namespace PrintHelper.Tests
         private static string[] StatusRecords(AppDataFolder appData) =>
             Directory.GetFiles(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "StatusTracking"), "QueueConfiguration.xml.status", SearchOption.AllDirectories);
 
+        private static string Log(AppDataFolder appData) =>
+            File.ReadAllText(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "ObrefenPrintDriverConfiguration.log"));
+
         private static bool WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
@@ -24,7 +27,7 @@ namespace PrintHelper.Tests
         }
 
         [Fact]
-        public void Instance200ConfiguresEachPrinterAtStartAndEachPrinterAdded()
+        public void Instance200ConfiguresEachPrinterAtStartAndEachPrinterAddedOrUpdated()
         {
             using (var appData = new AppDataFolder())
             {
@@ -38,6 +41,8 @@ namespace PrintHelper.Tests
                     Assert.True(WaitFor(() => Directory.Exists(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "StatusTracking")) && StatusRecords(appData).Length == 1));
                     Directory.CreateDirectory(appData.File("Spooler", "Lab"));
                     Assert.True(WaitFor(() => StatusRecords(appData).Length == 2));
+                    File.WriteAllText(appData.File("Spooler", "Office", "Port.txt"), "10.0.0.1\n1\npublic\n");
+                    Assert.True(WaitFor(() => Log(appData).Split(new[] { "Processed flag file XmlConfigPrinterAddOrUpdate.flag" }, StringSplitOptions.None).Length == 3));
                 }
                 finally
                 {
@@ -45,7 +50,7 @@ namespace PrintHelper.Tests
                     service.WaitForExit();
                 }
 
-                string log = File.ReadAllText(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "ObrefenPrintDriverConfiguration.log"));
+                string log = Log(appData);
                 Assert.Contains("Processed flag file XmlConfigServiceStart.flag for 1 printer(s)", log);
                 Assert.Contains("Processed flag file XmlConfigPrinterAddOrUpdate.flag for 1 printer(s)", log);
                 Assert.Empty(Directory.GetFiles(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "XmlConfigTriggers")));

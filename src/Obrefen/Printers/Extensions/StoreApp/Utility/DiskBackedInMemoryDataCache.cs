@@ -72,7 +72,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
         }
 
         /// <summary>
-        /// Merges the file's entries into memory; false when there is no file. Entries of another
+        /// Merges the file's entries into memory; false when there is no file or it can't be read. Entries of another
         /// version are dropped (and the file deleted when asked). An entry in memory that is better
         /// to keep than the file's stays, and unless skipped, is saved back.
         /// </summary>
@@ -128,9 +128,18 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
             }
 
             List<CacheEntry> entriesOnDisk;
-            using (var stream = File.OpenRead(CacheFilePath))
+            try
             {
-                entriesOnDisk = (List<CacheEntry>)_serializer.Deserialize(stream);
+                using (var stream = File.OpenRead(CacheFilePath))
+                {
+                    entriesOnDisk = (List<CacheEntry>)_serializer.Deserialize(stream);
+                }
+            }
+            catch (InvalidOperationException e)
+            {
+                // A damaged file reads as no file; the next save replaces it.
+                Logging.LogErr($"'{_cacheName}' cache file could not be read: {e.Message}");
+                return false;
             }
 
             int currentVersionIdentifier = new T().cacheEntryVersionIdentifier;
