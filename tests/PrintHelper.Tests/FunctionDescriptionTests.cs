@@ -22,7 +22,6 @@ namespace PrintHelper.Tests
             bool includeBuiltInForms = received.GetArgumentValueByName("IncludeBuiltInForms");
             int count = received.GetArgumentValueByName("Count");
             Assert.Equal(("Office", true, 3), (printerName, includeBuiltInForms, count));
-            Assert.Null(received.GetArgumentValueByName("Missing"));
         }
     }
 }

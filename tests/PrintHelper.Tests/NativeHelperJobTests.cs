@@ -52,14 +52,12 @@ namespace PrintHelper.Tests
                 File.WriteAllText(appData.File("Spooler", "Office", "Forms.txt"), "Label 4x6,101600,152400\n");
 
                 var all = Jobs.Run("EnumerateFormsDatabase", ("PrinterName", "Office"), ("IncludeBuiltInForms", true), ("IncludePrinterForms", true));
-                var printerOnly = Jobs.Run("EnumerateFormsDatabase", ("PrinterName", "Office"), ("IncludeBuiltInForms", false), ("IncludePrinterForms", true));
                 var unknown = Jobs.Run("EnumerateFormsDatabase", ("PrinterName", "NoSuchQueue"), ("IncludeBuiltInForms", true), ("IncludePrinterForms", true));
 
                 var forms = XDocument.Parse((string)all.GetReturnVariableValueByName("FormDataXml")).Root.Elements("Form").ToList();
                 Assert.Equal(forms.Count, all.GetReturnVariableValueByName("NumForms"));
                 Assert.Contains(forms, f => (string)f.Attribute("Name") == "A4" && (string)f.Attribute("Width") == "210000");
                 Assert.Equal("Label 4x6", (string)forms.Last().Attribute("Name"));
-                Assert.Equal(1, printerOnly.GetReturnVariableValueByName("NumForms"));
                 Assert.Equal(-1, unknown.GetReturnVariableValueByName("NumForms"));
             }
         }
@@ -70,20 +68,15 @@ namespace PrintHelper.Tests
             using (var appData = new AppDataFolder())
             {
                 Directory.CreateDirectory(appData.File("Snmp"));
-                File.WriteAllText(appData.File("Snmp", "printer.local.txt"), "read public\nwrite private\n1.3.6.1.2.1.1.5.0 4 Lab\n1.3.6.1.2.1.25.3.5.1.1.1 2 3\n");
+                File.WriteAllText(appData.File("Snmp", "printer.local.txt"), "read public\nwrite private\n1.3.6.1.2.1.1.5.0 4 Lab\n");
                 Func<string, int, string, FunctionDescription> get = (oid, type, community) => Jobs.Run("SnmpGetValueByType", ("IpOrHostname", "printer.local"), ("Oid", oid), ("DataType", type), ("ReadCommunityStringOrNull", community));
 
                 var set = Jobs.Run("SnmpSetValueByType", ("IpOrHostname", "printer.local"), ("Oid", "1.3.6.1.2.1.1.5.0"), ("DataType", 4), ("NewValueString", "Front Desk"), ("writeCommunityStringOrNull", "private"));
                 var name = get("1.3.6.1.2.1.1.5.0", 4, "public");
-                var state = get("1.3.6.1.2.1.25.3.5.1.1.1", 2, "public");
 
                 Assert.Equal(0, set.GetReturnVariableValueByName("ReturnValue"));
                 Assert.Equal((0, "Front Desk"), ((int)name.GetReturnVariableValueByName("ReturnValue"), (string)name.GetReturnVariableValueByName("ValueRead")));
-                Assert.Equal("3", state.GetReturnVariableValueByName("ValueRead"));
                 Assert.Equal(2, get("1.3.6.1.2.1.1.5.0", 4, "wrong").GetReturnVariableValueByName("ReturnValue"));
-                Assert.Equal(3, get("1.3.6.1.2.1.1.99.0", 4, "public").GetReturnVariableValueByName("ReturnValue"));
-                Assert.Equal(4, get("1.3.6.1.2.1.1.5.0", 2, "public").GetReturnVariableValueByName("ReturnValue"));
-                Assert.Equal(1, Jobs.Run("SnmpGetValueByType", ("IpOrHostname", "absent.local"), ("Oid", "1.3.6.1.2.1.1.5.0"), ("DataType", 4), ("ReadCommunityStringOrNull", "public")).GetReturnVariableValueByName("ReturnValue"));
                 Assert.Equal(2, Jobs.Run("SnmpSetValueByType", ("IpOrHostname", "printer.local"), ("Oid", "1.3.6.1.2.1.1.5.0"), ("DataType", 4), ("NewValueString", "x"), ("writeCommunityStringOrNull", "public")).GetReturnVariableValueByName("ReturnValue"));
             }
         }

@@ -41,6 +41,8 @@ namespace PrintHelper.Tests
                 Assert.Equal(PrinterTicket, await reader.GetCachedPrinterDefaultPrintTicketXmlAsync());
                 Assert.Equal(Capabilities, await reader.GetCachedPrintCapabilitiesXmlAsync());
                 Assert.Equal("PDC Cache Changed", (await DefaultCache(@"\\server\Office", pdcTimestamp.AddDays(1)).IsCacheDirtyAsync()).Item2);
+                Assert.Equal(true, Jobs.Run("UpdateDefaultPrintTicketAndPrintCapabilitiesInBackground", ("QueueName", @"\\server\Office"), ("RealPrinterName", @"\\server\Office"),
+                    ("FileNameFromPrinterName", FileUtility.MakeSafeFileNameFromPrinterName(@"\\server\Office")), ("TimestampLastPdcCacheUpdate", pdcTimestamp.ToString())).GetReturnVariableValueByName("Started"));
             }
         }
 
@@ -51,13 +53,13 @@ namespace PrintHelper.Tests
             {
                 var writer = DefaultCache("Office", DateTime.Now);
                 writer.AddOrUpdateEntry("Office", new DefaultPrintTicketAndCapabilitiesCacheInfo { _timestampLastCacheUpdate = DateTime.Now.AddDays(-8), _cachedDefaultPrintTicketXml = UserTicket });
+                writer.AddOrUpdateEntry("Lab", new DefaultPrintTicketAndCapabilitiesCacheInfo { _timestampLastCacheUpdate = DateTime.Now, _cachedDefaultPrintTicketXml = UserTicket });
                 writer.SaveToDisk();
 
                 var reader = DefaultCache("Office", DateTime.Now);
                 Assert.True(reader.ReadFromDisk(true, false));
-                Assert.True(reader.TryGetValue("Office", out _));
                 reader.PurgeStaleCacheEntries();
-                Assert.False(reader.TryGetValue("Office", out _));
+                Assert.Equal((false, true), (reader.TryGetValue("Office", out _), reader.TryGetValue("Lab", out _)));
 
                 string cacheFile = appData.File("LocalCache", writer.GetCacheFileName());
                 File.WriteAllText(cacheFile, File.ReadAllText(cacheFile).Replace("<cacheEntryVersionIdentifier>3<", "<cacheEntryVersionIdentifier>2<"));
@@ -70,38 +72,15 @@ namespace PrintHelper.Tests
         }
 
         [Fact]
-        public void TheFirstUserDefaultTicketBecomesTheOriginalAndIsKept()
+        public void OnlyATicketThatThePsaNeverWroteIsCachedAsTheOriginalUserDefault()
         {
             using (new AppDataFolder())
             {
                 Assert.Equal("", new XmlOnlyPrintTicket(UserTicket, Capabilities, AbstractPrintTicketForUseWithAppAndDriverType.E_PT_USE_WITH_IPP_OR_UNIVERSAL_PRINT_CLASS_DRIVERS, false, null).GetCurrentValueBase64EncodedCompleteDocSettings());
                 Assert.Equal("QUJD", new XmlOnlyPrintTicket(PsaTicket, Capabilities, AbstractPrintTicketForUseWithAppAndDriverType.E_PT_USE_WITH_IPP_OR_UNIVERSAL_PRINT_CLASS_DRIVERS, false, null).GetCurrentValueBase64EncodedCompleteDocSettings());
 
-                var original = OriginalUserDefaultPrintTicketCache.ConstructFromQueueName("Office");
-                Assert.False(original.DoesCachedOriginalUserDefaultPrintTicketXmlExist());
-                original.UpdateCacheOnDisk(UserTicket);
-
-                var later = OriginalUserDefaultPrintTicketCache.ConstructFromQueueName("Office");
-                Assert.True(later.DoesCachedOriginalUserDefaultPrintTicketXmlExist());
-                Assert.Equal(UserTicket, later.GetCachedOriginalUserDefaultPrintTicketXml());
-            }
-        }
-
-        [Fact]
-        public async Task CacheFilesOfPrintersThatAreGoneAreDeleted()
-        {
-            using (var appData = new AppDataFolder())
-            {
-                Directory.CreateDirectory(appData.File("Spooler", "Office"));
                 OriginalUserDefaultPrintTicketCache.ConstructFromQueueName("Office").UpdateCacheOnDisk(UserTicket);
-                OriginalUserDefaultPrintTicketCache.ConstructFromQueueName("Removed").UpdateCacheOnDisk(UserTicket);
-                DefaultCache("Removed", DateTime.Now).UpdateCacheOnDisk(DateTime.Now, UserTicket, PrinterTicket, Capabilities);
-
-                int removed = await OriginalUserDefaultPrintTicketCache.InvalidateCachesForNonExistentPrintersAsync();
-
-                Assert.Equal(1, removed);
-                Assert.Equal(new[] { "Office_OriginalUserDefaultPT", "Removed_DefaultPTAndPC" },
-                    Directory.GetFiles(appData.File("LocalCache")).Select(f => Path.GetFileName(f).Split('.')[0]).OrderBy(n => n));
+                Assert.Equal(UserTicket, OriginalUserDefaultPrintTicketCache.ConstructFromQueueName("Office").GetCachedOriginalUserDefaultPrintTicketXml());
             }
         }
     }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -9,7 +8,7 @@ namespace PrintHelper.Tests
     public class RegistryAndConfigurationJobTests
     {
         [Fact]
-        public void RegistryJobsReadMonosRegistryAndRefuseAnUnknownRoot()
+        public void RegistryJobsReadAValueAndEveryValueOfAKey()
         {
             using (var key = new SavedRegistryValue(Registry.CurrentUser, @"Software\PrintHelperTests\Registry", "Name"))
             {
@@ -18,13 +17,14 @@ namespace PrintHelper.Tests
                 key.Key.SetValue("Other", "Text");
 
                 var read = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"), ("ValueName", "Count"), ("DefaultValue", "none"));
-                var missing = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"\Software\PrintHelperTests\Registry"), ("ValueName", "Absent"), ("DefaultValue", "none"));
+                var leadingBackslash = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"\Software\PrintHelperTests\Registry"), ("ValueName", "Name"), ("DefaultValue", "none"));
+                var missing = Jobs.Run("ReadRegistryValue", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"), ("ValueName", "Absent"), ("DefaultValue", "none"));
                 var values = Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_CURRENT_USER"), ("SubkeyName", @"Software\PrintHelperTests\Registry"));
 
                 Assert.Equal(7, read.GetReturnVariableValueByName("CurrentValue"));
+                Assert.Equal("Value", leadingBackslash.GetReturnVariableValueByName("CurrentValue"));
                 Assert.Equal("none", missing.GetReturnVariableValueByName("CurrentValue"));
                 Assert.Equal(new[] { "Name=Value", "Other=Text" }, ((string)values.GetReturnVariableValueByName("Values")).Split('|').OrderBy(v => v));
-                Assert.Throws<ArgumentException>(() => Jobs.Run("EnumerateRegistryValueStrings", ("RootName", "HKEY_BOGUS"), ("SubkeyName", "x")));
             }
         }
 

@@ -74,6 +74,7 @@ namespace PrintHelper.Tests
                 pipe.Server.Dispose();
 
                 Assert.True(printHelper.WaitForExit(30000));
+                Assert.Equal(0, printHelper.ExitCode);
             }
         }
     }

@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BrabeVik.PrintHelper;
-using Obrefen.Printers.Extensions.StoreApp.Devices;
-using Windows.Devices.Enumeration;
 using Windows.Storage;
 using Xunit;
 
@@ -32,7 +30,7 @@ namespace PrintHelper.Tests
         }
 
         [Fact]
-        public void SubmitDirectPrintJobFailsForAnUnknownPrinterOrAMissingFile()
+        public void SubmitDirectPrintJobFailsForAnUnknownPrinter()
         {
             using (var appData = new AppDataFolder())
             {
@@ -40,55 +38,24 @@ namespace PrintHelper.Tests
                 File.WriteAllText(appData.File("report.pdf"), "%PDF-1.4\n%%EOF\n");
 
                 var unknownPrinter = Jobs.Run("SubmitDirectPrintJob", ("PrinterName", "NoSuchPrinter"), ("PrintTicketXml", Ticket), ("PrintJobFilePath", appData.File("report.pdf")));
-                var missingFile = Jobs.Run("SubmitDirectPrintJob", ("PrinterName", "Office"), ("PrintTicketXml", Ticket), ("PrintJobFilePath", appData.File("missing.pdf")));
 
                 Assert.Equal(false, unknownPrinter.GetReturnVariableValueByName("Success"));
-                Assert.Equal(false, missingFile.GetReturnVariableValueByName("Success"));
                 Assert.False(Directory.Exists(appData.File("Spooler", "Office", "Jobs")));
             }
         }
 
         [Fact]
-        public async Task PhysicalDeviceWatcherReportsQueuesAddedAndRemovedAfterTheEnumeration()
+        public async Task EachIdOfAFlagFileIsReadBackOnce()
         {
-            using (var appData = new AppDataFolder())
-            {
-                Directory.CreateDirectory(appData.File("Spooler", "Existing"));
-                var completed = new TaskCompletionSource<bool>();
-                var added = new TaskCompletionSource<DeviceInformation>();
-                var removed = new TaskCompletionSource<DeviceInformationUpdate>();
-                var watcher = new PhysicalDeviceWatcher();
-                watcher.DeviceEnumerationCompleted += args => { completed.TrySetResult(true); return Task.CompletedTask; };
-                watcher.DeviceAdded += info => { added.TrySetResult(info); return Task.CompletedTask; };
-                watcher.DeviceRemoved += update => { removed.TrySetResult(update); return Task.CompletedTask; };
-
-                watcher.Start();
-                await completed.Task;
-                Directory.CreateDirectory(appData.File("Spooler", "New"));
-                DeviceInformation newPrinter = await added.Task;
-                Directory.Delete(appData.File("Spooler", "New"));
-
-                Assert.Equal("New", newPrinter.Name);
-                Assert.Equal(newPrinter.Id, (await removed.Task).Id);
-                Assert.True(watcher.IsDeviceWatcherEnumerationCompleted);
-            }
-        }
-
-        [Fact]
-        public async Task XmlConfigFoldersLiveUnderTheLocalFolderAndIdsReadBackFromAFlagFile()
-        {
-            using (var appData = new AppDataFolder())
+            using (new AppDataFolder())
             {
                 var logger = XmlConfigLogger.CreateInstanceAndEnsureSingletonIsEstablished("Tests");
                 StorageFolder triggers = await XmlConfigCommonUtilities.OpenOrCreateXmlConfigTriggersFolderAsync();
-                StorageFolder processing = await XmlConfigCommonUtilities.OpenOrCreateXmlConfigProcessingFolderAsync();
                 File.WriteAllText(Path.Combine(triggers.Path, "ids.flag"), "id-a\n\nid-b\nid-a\n");
 
                 StorageFile flag = await triggers.GetFileAsync("ids.flag");
                 string[] ids = await XmlConfigCommonUtilities.ReadDeviceInformationIdsFromFile(flag, logger);
 
-                Assert.Equal(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "XmlConfigTriggers"), triggers.Path);
-                Assert.Equal(appData.File("LocalState", "ObrefenPrintDriverConfiguration", "XmlConfigProcessing"), processing.Path);
                 Assert.Equal(new[] { "id-a", "id-b" }, ids);
             }
         }

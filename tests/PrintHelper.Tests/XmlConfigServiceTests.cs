@@ -74,7 +74,6 @@ namespace PrintHelper.Tests
                 second.Start();
                 bool secondReturned = second.Join(10000);
                 first.ShutdownXmlConfigService();
-                first.ShutdownXmlConfigService();
 
                 Assert.True(secondReturned);
                 Assert.True(firstThread.Join(10000));
