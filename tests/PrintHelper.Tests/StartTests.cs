@@ -77,5 +77,17 @@ namespace PrintHelper.Tests
                 Assert.Equal(0, printHelper.ExitCode);
             }
         }
+
+        [Fact]
+        public void TheHelperExitsZeroWhenItsPipeClientCannotBeCreated()
+        {
+            using (var appData = new AppDataFolder())
+            using (var collector = new TraceCollector())
+            {
+                System.IO.File.WriteAllText(appData.File("LocalSettings.xml"), "damaged");
+
+                Assert.Equal(0, collector.RunHelperWithNoPipe(7));
+            }
+        }
     }
 }

@@ -36,10 +36,10 @@ namespace BrabeVik.PrintHelper
         protected string _logFolder; /* location where the log file should be stored */
         protected string _logFilePath; /* location where the log file should be stored */
         /// <summary>
-        /// Static, so the last constructed instance's mutex replaces the one used by every other
-        /// instance in the process.
+        /// Each instance holds the mutex named for its own file; instances on the same file share
+        /// it by name.
         /// </summary>
-        protected static Mutex _logFileMutex; /* mutex used to synchronize access to the log file */
+        protected Mutex _logFileMutex; /* mutex used to synchronize access to the log file */
 
         [DllImport("kernel32.dll")]
         public static extern uint GetCurrentThreadId();
@@ -537,15 +537,14 @@ namespace BrabeVik.PrintHelper
                                 sr.Close();
                             }
                         }
+
+                        // Set only once the copy and rewrite have succeeded.
+                        bLogTrimmed = true;
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
                     }
-
-                    // Set even when the copy or rewrite failed, so "Log file trimmed." is logged
-                    // either way.
-                    bLogTrimmed = true;
 
                     try
                     {

@@ -168,8 +168,9 @@ namespace BrabeVik.PrintHelper
             }
             catch (Exception ex)
             {
-                // Check if pipe has been closed
-                if (printHelperNamedPipeClient.IsPipeConnected() && !printHelperNamedPipeClient.DidLastPipeReadFailDueToPipeClosed())
+                // Check if pipe has been closed, or was never opened because the client could not
+                // be constructed
+                if (printHelperNamedPipeClient != null && printHelperNamedPipeClient.IsPipeConnected() && !printHelperNamedPipeClient.DidLastPipeReadFailDueToPipeClosed())
                 {
                     Logging.LogFlow1(
                         string.Format("[PrtHlp] Processing loop FAILED for instanceNumber {0}, TERMINATING: {1}",
