@@ -84,7 +84,8 @@ namespace System.IO
 
     public static class WindowsRuntimeStreamExtensions
     {
-        public static Stream AsStreamForWrite(this IOutputStream windowsRuntimeStream) => ((IStreamBacked)windowsRuntimeStream).Stream;
+        // Buffered (16 KiB) as Windows' adapter is: what is written reaches the stream when flushed.
+        public static Stream AsStreamForWrite(this IOutputStream windowsRuntimeStream) => new BufferedStream(((IStreamBacked)windowsRuntimeStream).Stream, 16384);
         public static IInputStream AsInputStream(this Stream stream) => new StreamWrapper(stream);
     }
 }

@@ -31,11 +31,13 @@ namespace PrintHelper.Tests
         {
             using (new AppDataFolder())
             {
-                Jobs.Run("InstallIppQueue", ("sPortOrHostName", "127.0.0.1"));
+                var install = Jobs.Run("InstallIppQueue", ("sPortOrHostName", "127.0.0.1"));
+                var installWithNoHost = Jobs.Run("InstallIppQueue", ("sPortOrHostName", ""));
 
                 var installed = Jobs.Run("GetIpOrHostnameUsingDesktopAppStandardMethod", ("PrintQueueName", "127.0.0.1"), ("IgnoreManualOverrides", false));
                 var unknown = Jobs.Run("GetIpOrHostnameUsingDesktopAppStandardMethod", ("PrintQueueName", "NoSuchQueue"), ("IgnoreManualOverrides", false));
 
+                Assert.Equal((true, false), ((bool)install.GetReturnVariableValueByName("Result"), (bool)installWithNoHost.GetReturnVariableValueByName("Result")));
                 Assert.Equal((0, "127.0.0.1", 1, "public"), ((int)installed.GetReturnVariableValueByName("StatusReturnEnumValue"), (string)installed.GetReturnVariableValueByName("IpOrHostName"),
                     (int)installed.GetReturnVariableValueByName("PortMonitorTypeEnumValue"), (string)installed.GetReturnVariableValueByName("SnmpReadCommunityName")));
                 Assert.Equal((1, "", -1), ((int)unknown.GetReturnVariableValueByName("StatusReturnEnumValue"), (string)unknown.GetReturnVariableValueByName("IpOrHostName"),

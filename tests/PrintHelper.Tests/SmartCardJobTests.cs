@@ -18,13 +18,16 @@ namespace PrintHelper.Tests
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData.File("config"));
                 try
                 {
+                    // A certificate with an elliptic-curve key, which can't be the card's, is skipped.
+                    Process.Start(new ProcessStartInfo("bash", "-c \"openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -keyout ec.key -out ec.pem -subj /CN=EC -days 30 " +
+                        "&& openssl x509 -in ec.pem -outform DER -out ec.cer && certmgr -add -c My ec.cer\"") { UseShellExecute = false, WorkingDirectory = appData.Path }).WaitForExit();
                     string noCard = ReadUserNameAndDomainName();
                     string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/SmartCard/enroll-card.sh"));
                     Process enroll = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" tuser@example.com \"/DC=com/DC=example/OU=People/CN=Test User\"") { UseShellExecute = false });
                     enroll.WaitForExit();
 
-                    Assert.Equal("|", noCard);
-                    Assert.Equal("tuser|example.com", ReadUserNameAndDomainName());
+                    Assert.Equal("Succeeded||", noCard);
+                    Assert.Equal("Succeeded|tuser|example.com", ReadUserNameAndDomainName());
                 }
                 finally
                 {
@@ -40,7 +43,7 @@ namespace PrintHelper.Tests
             pipe.Server.Dispose();
             printHelper.WaitForExit();
             var result = FunctionDescription.CreateFromValueSet(reply);
-            return result.GetReturnVariableValueByName("UserName") + "|" + result.GetReturnVariableValueByName("DomainName");
+            return reply["Status"] + "|" + result.GetReturnVariableValueByName("UserName") + "|" + result.GetReturnVariableValueByName("DomainName");
         }
     }
 }

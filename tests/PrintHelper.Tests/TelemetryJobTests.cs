@@ -37,6 +37,7 @@ namespace PrintHelper.Tests
             Assert.Equal("", Jobs.Run("UpdateFQDNTelemetryPropertyValueCache", ("IpOrHostName", "localhost")).GetReturnVariableValueByName("Fqdn"));
             Assert.Equal("", Jobs.Run("UpdateFQDNTelemetryPropertyValueCache", ("IpOrHostName", "localhost"), ("XtelemetryMode", "Prod")).GetReturnVariableValueByName("Fqdn"));
             Assert.Equal("", Jobs.Run("UpdateFQDNTelemetryPropertyValueCache", ("IpOrHostName", "no-such-host.invalid"), ("XtelemetryMode", "Test")).GetReturnVariableValueByName("Fqdn"));
+            Assert.Equal("", Jobs.Run("UpdateFQDNTelemetryPropertyValueCache", ("XtelemetryMode", "Dev")).GetReturnVariableValueByName("Fqdn"));
         }
 
         [Fact]

@@ -94,7 +94,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         InMemoryRandomAccessStream printTicketRandomAccessStream = new InMemoryRandomAccessStream();
                         var buffer = CryptographicBuffer.CreateFromByteArray(Encoding.ASCII.GetBytes(printTicketXml));
                         var bytes = buffer.ToArray();
-                        printTicketRandomAccessStream.AsStreamForWrite().Write(bytes, 0, bytes.Length);
+                        Stream printTicketWriteStream = printTicketRandomAccessStream.AsStreamForWrite();
+                        printTicketWriteStream.Write(bytes, 0, bytes.Length);
+                        printTicketWriteStream.Flush(); // The write stream is buffered
                         printTicketRandomAccessStream.Seek(0);
 
                         // Start the print job
@@ -113,7 +115,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         target.Submit();
                     }
 
-                    func.AddReturnValueByNameIfNotNull("Success", true);
+                    func.AddReturnValueByNameIfNotNull("Success", pdlPassThroughProvider != null);
                 }
             }
             catch
@@ -338,7 +340,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             string fileNameFromPrinterName = func.GetArgumentValueByName("FileNameFromPrinterName");
 
             DateTime timestampLastPdcCacheUpdate = DateTime.Now;
-            DateTime.TryParse(func.GetArgumentValueByName("TimestampLastPdcCacheUpdate"), out timestampLastPdcCacheUpdate);
+            if (!DateTime.TryParse(func.GetArgumentValueByName("TimestampLastPdcCacheUpdate"), out timestampLastPdcCacheUpdate))
+            {
+                timestampLastPdcCacheUpdate = DateTime.Now;
+            }
 
             // Set up a task to run in the background and update the default PrintTicket and print capabilities XMLs.
             // We're going to let this run by itself. Retrieving the default PrintTicket+Caps can take a long time, which we do not want to have
@@ -581,7 +586,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         {
             string sPortOrHostName = func.GetArgumentValueByName("sPortOrHostName");
 
-            int statusReturnEnumValue = 0;
+            int statusReturnEnumValue = -1; // Stays a failure when the export is missing
             using (UnmanagedLibrary printHelperUtilitiesDll = new UnmanagedLibrary(BuildTimeData.sPrintHelperUtilitiesDll, true))
             {
                 var installDirectedIppQueueInstanceFromIpOrHostName = printHelperUtilitiesDll.GetUnmanagedFunction<InstallDirectedIppQueueInstanceFromIpOrHostName>(
@@ -592,7 +597,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 }
             }
 
-            func.AddReturnValueByNameIfNotNull("Result", true);
+            func.AddReturnValueByNameIfNotNull("Result", statusReturnEnumValue == 0);
 
             return func;
         }

@@ -94,7 +94,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             while (certEnum.MoveNext())
             {
                 X509Certificate2 current = certEnum.Current;
-                String publicKeyXmlString = current.PublicKey.Key.ToXmlString ( false );
+                // Only an RSA key (OID 1.2.840.113549.1.1.1) can be the card's; a key of another
+                // kind can't be read as one and is skipped.
+                String publicKeyXmlString = current.PublicKey.Oid.Value == "1.2.840.113549.1.1.1" ? current.PublicKey.Key.ToXmlString ( false ) : null;
                 // HasPrivateKey is also required so a certificate holding only the public part is
                 // not chosen.
                 if (publicKeyXmlString == publicProperties && current.HasPrivateKey)

@@ -34,8 +34,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             int errno;
 
             IntPtr pFile;
-            // Mode "a" adds to the end of the file and "w" truncates it first; neither seeks.
-            errno = _wfopen_s(out pFile, path, append ? "a" : "w" );
+            // Mode "a" adds to the end of the file and "w" truncates it first; neither seeks. Binary
+            // ("b") so that LF is written as LF.
+            errno = _wfopen_s(out pFile, path, append ? "ab" : "wb" );
             ObrefenDebug.DEBUG_ASSERT(errno == 0, string.Format("fopen() to write returned {0} for {1}", errno, path));
             if (errno == 0)
             {
@@ -75,9 +76,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         /// <returns>string content read from the file.</returns>
         public static string FastSynchronousReadTextFile(string path)
         {
-            // Null when the file cannot be opened, which makes GetString throw here.
+            // Null when the file cannot be opened, and then null is returned.
             byte[] inContent = FastSynchronousReadFile(path);
-            string outContent = System.Text.Encoding.UTF8.GetString(inContent);       /* Encoding leaves byte order marks in place. */
+            string outContent = inContent == null ? null : System.Text.Encoding.UTF8.GetString(inContent);       /* Encoding leaves byte order marks in place. */
             return outContent;
         }
 

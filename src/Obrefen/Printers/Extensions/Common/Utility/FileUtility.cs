@@ -392,7 +392,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         /// <param name="fThrow">Should we throw?</param>
         public async static System.Threading.Tasks.Task DeleteFiles(List<StorageFile> fileList, bool fThrow = true)
         {
-            foreach (var file in fileList)
+            foreach (var file in fileList.ToList()) // A copy, since a failure clears the list
             {
                 try
                 {
@@ -703,10 +703,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 {
                     throw;
                 }
-                // When exceptions are swallowed, an empty file with the target name is created so
-                // the caller still receives a StorageFile. It replaces any file already at that
-                // name, and an error here is not caught.
-                file = await newFolder.CreateFileAsync(newFileName, CreationCollisionOption.ReplaceExisting);
+                // When exceptions are swallowed, the file already at the target name is returned,
+                // or an empty one is created, so the caller still receives a StorageFile. An error
+                // here is not caught.
+                file = await newFolder.CreateFileAsync(newFileName, CreationCollisionOption.OpenIfExists);
             }
             return file;
         }

@@ -64,7 +64,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 succeeded = false;
             }
 
-            return fqdn.ToLowerInvariant();
+            return fqdn?.ToLowerInvariant();
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         rawIpOrHostname = rawIpOrHostname.Substring(indexOfColonSlashSlash + 3); // "[fe80%5Baa:bbaa:aabb%5D]:80/ipp/print"
                     }
 
-                    if (rawIpOrHostname[0] == '[') // Absolute URI ipOrHostname may be enclosed in square brackets to disamgiguate from the port number...
+                    if (rawIpOrHostname.Length > 0 && rawIpOrHostname[0] == '[') // Absolute URI ipOrHostname may be enclosed in square brackets to disamgiguate from the port number...
                     {
                         // ipOrHostname is enclosed in square brackets
                         indexOfColonSlashSlash = rawIpOrHostname.IndexOf(']');

@@ -220,8 +220,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         {
             uint FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
             uint FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
+            uint FORMAT_MESSAGE_ALLOCATE_BUFFER = 0x00000100; // lpBuffer receives a pointer to the message
 
-            uint dwFlags = FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS;
+            uint dwFlags = FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS;
             uint dwLanguageId = 0x00000409; // language id for English messages is 0x09
 
             string errorMessage = null;

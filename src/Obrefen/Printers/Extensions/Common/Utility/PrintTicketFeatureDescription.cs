@@ -95,9 +95,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
       }
 
       /// <summary>
-      /// Reverse mapping from URI to enum; the comparison is exact and case-sensitive. PSKV12 has
-      /// no case here, so its URI comes back as Unknown and does not round-trip through the other
-      /// overload.
+      /// Reverse mapping from URI to enum; the comparison is exact and case-sensitive.
       /// </summary>
       public static PrintTicketNamespace GetNamespace(string sNamespace)
       {
@@ -130,6 +128,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             case "http://schemas.microsoft.com/windows/2013/05/printing/printschemakeywordsv11":
                {
                   return PrintTicketNamespace.PSKV11;
+               }
+            case "http://schemas.microsoft.com/windows/2013/12/printing/printschemakeywordsv12":
+               {
+                  return PrintTicketNamespace.PSKV12;
                }
          }
          return PrintTicketNamespace.Unknown;

@@ -270,7 +270,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          {
             case AbstractPrintTicketFeature.E_PT_NUp:
             {
-               sSelectedPrintTicketOption = PrintTicketCommon.GetCurrentValueNupAsString(GetPrintTicketAsXmlXElement(), featureDescription.FeatureName, featureDescription.Namespace, featureDescription.CurrentValueNodeType);
+               sSelectedPrintTicketOption = PrintTicketCommon.GetCurrentValueNupAsString(GetPrintTicketAsXmlXElement(), featureDescription.FeatureName, featureDescription.Namespace, featureDescription.CurrentValueNodeType) ?? "";
                break;
             }
             case AbstractPrintTicketFeature.E_PT_Duplex:
@@ -290,7 +290,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             case AbstractPrintTicketFeature.E_PT_Resolution:
             case AbstractPrintTicketFeature.E_PT_Passcode:
             {
-               sSelectedPrintTicketOption = PrintTicketCommon.GetCurrentValueAsString(GetPrintTicketAsXmlXElement(), featureDescription.FeatureName, featureDescription.Namespace, featureDescription.CurrentValueNodeType);
+               sSelectedPrintTicketOption = PrintTicketCommon.GetCurrentValueAsString(GetPrintTicketAsXmlXElement(), featureDescription.FeatureName, featureDescription.Namespace, featureDescription.CurrentValueNodeType) ?? "";
                break;
             }                                                
             default:
