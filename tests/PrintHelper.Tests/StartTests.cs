@@ -65,6 +65,27 @@ namespace PrintHelper.Tests
         }
 
         [Fact]
+        public void ARequestAndReplyLargerThanOneReadOfThePipeArriveWhole()
+        {
+            using (new AppDataFolder())
+            {
+                var (pipe, printHelper, instanceNumber) = StoreApp.Program.LaunchPrintHelper();
+                string large = new string('x', 120000);
+                var request = new FunctionDescription("ReadRegistryValue");
+                request.AddArgByNameIfNotNull("RootName", "HKEY_CURRENT_USER");
+                request.AddArgByNameIfNotNull("SubkeyName", @"Software\PrintHelperTests");
+                request.AddArgByNameIfNotNull("ValueName", "v");
+                request.AddArgByNameIfNotNull("DefaultValue", large);
+
+                var reply = FunctionDescription.CreateFromValueSet(StoreApp.Program.Send(pipe, instanceNumber, request));
+
+                Assert.Equal(large, reply.GetReturnVariableValueByName("CurrentValue"));
+                pipe.Server.Dispose();
+                Assert.True(printHelper.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
         public void TheHelperExitsWhenThePeerClosesThePipe()
         {
             using (new AppDataFolder())

@@ -46,19 +46,19 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
                     bool alreadySignalled = _theTrackableWaitHandle.WaitOne(0);  // jump right over it if we're the only signal source
                     if (!alreadySignalled)
                     {
-                        _loggingUtil.Log3($"{_theTrackableWaitHandle.GetType().Name} already owned {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Try again and wait for at most {_timeout} ms");
+                        _loggingUtil?.Log3($"{_theTrackableWaitHandle.GetType().Name} already owned {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Try again and wait for at most {_timeout} ms");
                         alreadySignalled = _theTrackableWaitHandle.WaitOne(_timeout);
                     }
                     // After this point the flag means "acquired". On timeout, Owned stays false so
                     // Dispose releases nothing.
                     if (!alreadySignalled)  // alreadySignalled incorrectly means acquired after this point. This is a safeguard to avoid either blocking or accessing with no signal.
                     {
-                        _loggingUtil.Unreachable($"Failed to acquire {_theTrackableWaitHandle.GetType().Name} WaitHandle {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Timed out {_timeout} ms)? Don't block anymore, but don't flag that the synchronization object was acquired, either.");
+                        _loggingUtil?.Unreachable($"Failed to acquire {_theTrackableWaitHandle.GetType().Name} WaitHandle {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Timed out {_timeout} ms)? Don't block anymore, but don't flag that the synchronization object was acquired, either.");
                     }
                 }
                 catch (AbandonedMutexException ae)
                 {
-                    _loggingUtil.LogErr($"AbandonedMutexException caught while trying to acquire the {_theTrackableWaitHandle.GetType().Name} WaitHandle {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Continue as if acquired: {ae.Message}");
+                    _loggingUtil?.LogErr($"AbandonedMutexException caught while trying to acquire the {_theTrackableWaitHandle.GetType().Name} WaitHandle {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}. Continue as if acquired: {ae.Message}");
                     // The abandoned mutex is now held by this thread, so it is marked owned so
                     // that Dispose will release it.
                     _theTrackableWaitHandle.Owned = true;
@@ -67,7 +67,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
                 {
                     // Owned is not set here, so despite the message, Dispose will not release
                     // anything for this path.
-                    _loggingUtil.Unreachable($"Exception caught, {e.Message}, while trying to acquire the WaitHandl. Continue as if acquired. {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}");
+                    _loggingUtil?.Unreachable($"Exception caught, {e.Message}, while trying to acquire the WaitHandl. Continue as if acquired. {_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}");
                 }
             }
         }
@@ -87,7 +87,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
             }
             catch (Exception e)
             {
-                _loggingUtil.Unreachable($"Exception caught, {e.Message}, while trying to release the {_theTrackableWaitHandle.GetType().Name} waitHandle{_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}");
+                _loggingUtil?.Unreachable($"Exception caught, {e.Message}, while trying to release the {_theTrackableWaitHandle.GetType().Name} waitHandle{_theTrackableWaitHandle.SafeWaitHandle().GetHashCode()}");
             }
         }
     }

@@ -34,7 +34,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
                 client = new NamedPipeClientStream(".", _name, PipeDirection.InOut, PipeOptions.Asynchronous);
                 Logging.Log1($"Connect to client stream (timeout {AppServiceCommon.GetAppServiceTimeoutInSeconds() * 1000} ms) for instanceNumber {instanceNumber}");
                 // If the connect fails, the failure is logged and _pipeStream stays null. The
-                // timer below is still started.
+                // timer below is still started; its ticks leave that case to the read loop.
                 client.Connect(AppServiceCommon.GetAppServiceTimeoutInSeconds() * 1000);
                 this._pipeStream = client;
                 Logging.Log1($"Client stream connected for instanceNumber {instanceNumber}");
@@ -65,9 +65,9 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
         // Will check it every 2s via a backgroundTimer, and it's the same as PH v1.
         public void OnPipeCheckIntervalElapsed(Object state, ElapsedEventArgs e)
         {
-            // Assumes the constructor connected. If the connect failed, _pipeStream is null and
-            // this line throws on each tick.
-            if (!this._pipeStream.IsConnected)
+            // A pipe that never connected (_pipeStream is null) is left to the read loop, which
+            // exits, once its requests and traces are done, when it finds no pipe.
+            if (this._pipeStream != null && !this._pipeStream.IsConnected)
             {
                 ObrefenDebug.Unreachable($"PrintHelper instance #{this._instanceNumber} is exiting normally: The pipe has been closed by the UWP (it may have exited, suspended, etc.)");
 

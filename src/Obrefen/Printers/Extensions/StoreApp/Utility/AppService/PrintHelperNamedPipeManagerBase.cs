@@ -99,8 +99,13 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
             try
             {
                 // Waits up to the app service timeout, converted from seconds to ms. If the wait
-                // times out or throws, the code continues without the mutex.
+                // times out or fails, the code continues without the mutex; an abandoned mutex is
+                // held all the same.
                 bHoldingMutex = _mutex.WaitOne(Common.Utility.AppServiceCommon.GetAppServiceTimeoutInSeconds() * 1000);
+            }
+            catch (AbandonedMutexException)
+            {
+                bHoldingMutex = true;
             }
             catch (Exception e)
             {
@@ -226,9 +231,9 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
         {
             (byte[] messageBytesAcquired, PrintHelperPacketHeader packetHeader) = WaitForAndReadMessageBytes();
 
-            // -1 turns off the number check. A mismatch throws rather than returning another
-            // message's reply.
-            if (messageNumberExpectedOptional == -1 || messageNumberExpectedOptional == packetHeader.MessageNumber)
+            // -1 turns off the number check, and a closed pipe (no bytes) has no number to check. A
+            // mismatch throws rather than returning another message's reply.
+            if (messageNumberExpectedOptional == -1 || messageBytesAcquired == null || messageNumberExpectedOptional == packetHeader.MessageNumber)
             {
                 if (messageBytesAcquired != null)
                 {
@@ -277,12 +282,17 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
             // Example: with a header size of N, the signature byte is already read, so N - 1 bytes
             // remain, stored from offset 1.
             int bytesToRead = headerSize - 1; // We already read one byte so we can increment for it here and now.
-            int bytesActuallyRead = this._pipeStream.Read(headerBytesAcquired, 1, bytesToRead); // Returns the number of bytes read. 
-            // A single Read may return fewer bytes than asked for. A short read throws rather than
-            // being retried.
+            // A single Read may return fewer bytes than asked for, so it is repeated until all have
+            // arrived; only a pipe that closes first leaves the read short, which throws.
+            int bytesActuallyRead = 0;
+            int bytesReadNow;
+            while (bytesActuallyRead < bytesToRead && (bytesReadNow = this._pipeStream.Read(headerBytesAcquired, 1 + bytesActuallyRead, bytesToRead - bytesActuallyRead)) > 0)
+            {
+                bytesActuallyRead += bytesReadNow;
+            }
             if (bytesActuallyRead != bytesToRead)
             {
-                throw new ApplicationException($"PrintHelperNamedPipe WaitForAndReadMessageBytes(): Error: Only read {bytesActuallyRead} out of {bytesToRead} expected bytes. Split packets are not supported, at least not yet!");
+                throw new ApplicationException($"PrintHelperNamedPipe WaitForAndReadMessageBytes(): Error: Only read {bytesActuallyRead} out of {bytesToRead} expected bytes before the pipe closed.");
             }
 
             PrintHelperPacketHeader packetHeaderAcquired = PrintHelperPacketHeader.NewFromByteArray(headerBytesAcquired);
@@ -292,11 +302,15 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
                 throw new ApplicationException($"PrintHelperNamedPipe WaitForAndReadMessageBytes(): Error: Pipe is not connected! (This should never occur.)");
             }
 
-            // A short body read also throws, for the same reason as the header read.
-            bytesActuallyRead = this._pipeStream.Read(messageBytesAcquired, 0, packetHeaderAcquired.MessageSize);
+            // The body is read the same way as the header.
+            bytesActuallyRead = 0;
+            while (bytesActuallyRead < packetHeaderAcquired.MessageSize && (bytesReadNow = this._pipeStream.Read(messageBytesAcquired, bytesActuallyRead, packetHeaderAcquired.MessageSize - bytesActuallyRead)) > 0)
+            {
+                bytesActuallyRead += bytesReadNow;
+            }
             if (bytesActuallyRead != packetHeaderAcquired.MessageSize)
             {
-                throw new ApplicationException($"PrintHelperNamedPipe WaitForAndReadMessageBytes(): Error: Only read {bytesActuallyRead} out of {packetHeaderAcquired.MessageSize} expected bytes. Split packets are not supported, at least not yet!");
+                throw new ApplicationException($"PrintHelperNamedPipe WaitForAndReadMessageBytes(): Error: Only read {bytesActuallyRead} out of {packetHeaderAcquired.MessageSize} expected bytes before the pipe closed.");
             }
 
             Logging.LogFlow3($"[PrtHlp] Reading: {packetHeaderAcquired.ToString()} for instance {_instanceNumberStatic}");
