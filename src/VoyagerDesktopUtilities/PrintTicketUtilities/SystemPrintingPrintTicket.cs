@@ -139,12 +139,14 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
             bool notifyUserOnFailure)
         {
             string sActualPrintQueueName = sPrintQueueName;
-            // A null or empty name falls back to the local default queue. That name is used for
-            // opening the queue, but the enumeration fallback further down compares against the
-            // original argument.
+            // A null or empty name falls back to the local default queue, whose name is used both
+            // for opening the queue and by the enumeration fallback further down.
             if ((null == sPrintQueueName) || (0 == sPrintQueueName.Length))
             {
-                sActualPrintQueueName = LocalPrintServer.GetDefaultPrintQueue().Name;
+                using (PrintQueue defaultPrintQueue = LocalPrintServer.GetDefaultPrintQueue())
+                {
+                    sActualPrintQueueName = defaultPrintQueue.Name;
+                }
             }
 
             PrintQueue printQueue = null;
@@ -155,76 +157,81 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
 
             using (LocalPrintServer printServer = new LocalPrintServer())
             {
+                // A retry that fails in the inner handler lands in the outer one, which goes on to
+                // the enumeration fallback.
                 try
                 {
-                    if (DoesNameContainServer(sActualPrintQueueName))
+                    try
                     {
-                        // Drops the leading two backslashes. "\\srv\q" becomes "srv\q", which
-                        // splits into server "srv" and queue "q". A name with no second backslash
-                        // leaves toks[1] out of range, and the outer catch handles it.
-                        string sActualPrintQueueNamePiece = sActualPrintQueueName.Substring(2);
-                        string[] toks = sActualPrintQueueNamePiece.Split('\\');
-                        string sServerName = toks[0];
-                        string sQueueName = toks[1];
-
-                        if (sServerName.StartsWith("http://", StringComparison.InvariantCulture))
+                        if (DoesNameContainServer(sActualPrintQueueName))
                         {
-                            // This is a IPP case and needs special preprocessing
-                            sServerName = toks[0].Substring(7);
-                        }
+                            // Drops the leading two backslashes. "\\srv\q" becomes "srv\q", which
+                            // splits into server "srv" and queue "q". A name with no second backslash
+                            // leaves toks[1] out of range, and the outer catch handles it.
+                            string sActualPrintQueueNamePiece = sActualPrintQueueName.Substring(2);
+                            string[] toks = sActualPrintQueueNamePiece.Split('\\');
+                            string sServerName = toks[0];
+                            string sQueueName = toks[1];
 
-                        sServerName = @"\\" + sServerName;
-
-                        using (PrintServer printServer2 = new PrintServer(sServerName))
-                        {
-                            if (null != printServer2)
+                            if (sServerName.StartsWith("http://", StringComparison.InvariantCulture))
                             {
-                                try
-                                {
-                                    printQueue =
-                                        new PrintQueue(printServer2, sQueueName, eDesiredAccess);
-                                }
-                                catch (PrintQueueException ex)
-                                {
-                                    string sTraceError = ex.Message;
+                                // This is a IPP case and needs special preprocessing
+                                sServerName = toks[0].Substring(7);
+                            }
 
-                                    printQueue = new PrintQueue(
-                                        printServer2,
-                                        sQueueName,
-                                        PrintSystemDesiredAccess.UsePrinter);
-                                    fQueueChangesAllowed = false;
-                                }
-                                catch (Exception)
+                            sServerName = @"\\" + sServerName;
+
+                            using (PrintServer printServer2 = new PrintServer(sServerName))
+                            {
+                                if (null != printServer2)
                                 {
-                                    // We probably can't create a queue with access rights, but could with UsePrinter
                                     try
                                     {
+                                        printQueue =
+                                            new PrintQueue(printServer2, sQueueName, eDesiredAccess);
+                                    }
+                                    catch (PrintQueueException ex)
+                                    {
+                                        string sTraceError = ex.Message;
+
                                         printQueue = new PrintQueue(
                                             printServer2,
                                             sQueueName,
                                             PrintSystemDesiredAccess.UsePrinter);
                                         fQueueChangesAllowed = false;
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
-                                        string sTraceError = ex.Message;
+                                        // We probably can't create a queue with access rights, but could with UsePrinter
+                                        try
+                                        {
+                                            printQueue = new PrintQueue(
+                                                printServer2,
+                                                sQueueName,
+                                                PrintSystemDesiredAccess.UsePrinter);
+                                            fQueueChangesAllowed = false;
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            string sTraceError = ex.Message;
+                                        }
                                     }
                                 }
                             }
                         }
+                        else
+                        {
+                            printQueue = new PrintQueue(printServer, sActualPrintQueueName, eDesiredAccess);
+                        }
                     }
-                    else
+                    catch (PrintQueueException ex)
                     {
-                        printQueue = new PrintQueue(printServer, sActualPrintQueueName, eDesiredAccess);
-                    }
-                }
-                catch (PrintQueueException ex)
-                {
-                    string sTraceError = ex.Message;
+                        string sTraceError = ex.Message;
 
-                    printQueue = new PrintQueue(printServer, sActualPrintQueueName,
-                        PrintSystemDesiredAccess.UsePrinter);
-                    fQueueChangesAllowed = false;
+                        printQueue = new PrintQueue(printServer, sActualPrintQueueName,
+                            PrintSystemDesiredAccess.UsePrinter);
+                        fQueueChangesAllowed = false;
+                    }
                 }
                 catch (Exception)
                 {
@@ -253,7 +260,7 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
                             {
                                 foreach (PrintQueue printQueueEach in printQueues)
                                 {
-                                    if (printQueueEach.Name.Equals(sPrintQueueName, StringComparison.OrdinalIgnoreCase))
+                                    if (printQueueEach.Name.Equals(sActualPrintQueueName, StringComparison.OrdinalIgnoreCase))
                                     {
                                         printQueue = printQueueEach;
                                         fQueueChangesAllowed = false;
@@ -738,8 +745,9 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
                 {
                     PageResolution pagePixelResolution = _ticket.PageResolution;
                     // Builds an option name from the resolution, for example 600 by 600 gives
-                    // "Res_600x600". A missing axis gives an empty number.
-                    sScratchString = "Res_" + pagePixelResolution.X.ToString() + "x" + pagePixelResolution.Y.ToString();
+                    // "Res_600x600". A missing axis gives an empty number, and no resolution an
+                    // empty string.
+                    sScratchString = pagePixelResolution == null ? "" : "Res_" + pagePixelResolution.X.ToString() + "x" + pagePixelResolution.Y.ToString();
                     break;
                 }
 
@@ -762,7 +770,7 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
                         GetPrintTicketAsXmlXElement(),
                         featureDescription.FeatureName,
                         featureDescription.Namespace,
-                        featureDescription.CurrentValueNodeType);
+                        featureDescription.CurrentValueNodeType) ?? "";
                     break;
 
                 default:
