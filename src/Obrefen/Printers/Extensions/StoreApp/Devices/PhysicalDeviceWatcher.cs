@@ -109,16 +109,21 @@ namespace Obrefen.Printers.Extensions.StoreApp.Devices
             try
             {
                 // A watcher already Started or EnumerationCompleted is left alone so it is not
-                // restarted. Any other status attaches the handlers and starts it.
+                // restarted. Any other status attaches the handlers, once even when a stopped
+                // watcher is started again, and starts it.
                 if (_devicewatcher.Status != DeviceWatcherStatus.Started
                     && _devicewatcher.Status != DeviceWatcherStatus.EnumerationCompleted)
                 {
                     // This flag is reset before Start so that Added events raised during the
                     // initial enumeration are filtered out by DeviceWatcherAdded.
                     IsDeviceWatcherEnumerationCompleted = false;
+                    _devicewatcher.EnumerationCompleted -= DeviceWatcherEnumerationCompleted;
                     _devicewatcher.EnumerationCompleted += DeviceWatcherEnumerationCompleted;
+                    _devicewatcher.Added -= DeviceWatcherAdded;
                     _devicewatcher.Added += DeviceWatcherAdded;
+                    _devicewatcher.Removed -= DeviceWatcherRemoved;
                     _devicewatcher.Removed += DeviceWatcherRemoved;
+                    _devicewatcher.Updated -= DeviceWatcherUpdated;
                     _devicewatcher.Updated += DeviceWatcherUpdated;
                     _devicewatcher.Start();
                 }
@@ -140,9 +145,13 @@ namespace Obrefen.Printers.Extensions.StoreApp.Devices
                 && _imageWatcher.Status != DeviceWatcherStatus.EnumerationCompleted)
                 {
                     IsImagingWatcherEnumerationCompleted = false;
+                    _imageWatcher.EnumerationCompleted -= ImagingWatcherEnumerationCompleted;
                     _imageWatcher.EnumerationCompleted += ImagingWatcherEnumerationCompleted;
+                    _imageWatcher.Added -= ImagingWatcherAdded;
                     _imageWatcher.Added += ImagingWatcherAdded;
+                    _imageWatcher.Removed -= ImagingWatcherRemoved;
                     _imageWatcher.Removed += ImagingWatcherRemoved;
+                    _imageWatcher.Updated -= ImagingWatcherUpdated;
                     _imageWatcher.Updated += ImagingWatcherUpdated;
                     _imageWatcher.Start();
                 }
@@ -161,9 +170,13 @@ namespace Obrefen.Printers.Extensions.StoreApp.Devices
                     && _usbPrinterWatcher.Status != DeviceWatcherStatus.EnumerationCompleted)
                 {
                     IsUsbPrinterWatcherEnumerationCompleted = false;
+                    _usbPrinterWatcher.EnumerationCompleted -= UsbPrinterWatcherEnumerationCompleted;
                     _usbPrinterWatcher.EnumerationCompleted += UsbPrinterWatcherEnumerationCompleted;
+                    _usbPrinterWatcher.Added -= UsbPrinterWatcherAdded;
                     _usbPrinterWatcher.Added += UsbPrinterWatcherAdded;
+                    _usbPrinterWatcher.Removed -= UsbPrinterWatcherRemoved;
                     _usbPrinterWatcher.Removed += UsbPrinterWatcherRemoved;
+                    _usbPrinterWatcher.Updated -= UsbPrinterWatcherUpdated;
                     _usbPrinterWatcher.Updated += UsbPrinterWatcherUpdated;
                     _usbPrinterWatcher.Start();
                 }

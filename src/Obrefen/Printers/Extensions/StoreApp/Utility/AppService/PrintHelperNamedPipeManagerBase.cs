@@ -220,7 +220,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
             catch (Exception e)
             {
                 ObrefenDebug.Unreachable("DeserializeValueSetFromXmlString() failed: " + e.Message + ".");
-
+                throw;
             }
 
             return (deserializedResponse, packetHeader);
