@@ -23,18 +23,20 @@ namespace System.Management
             _properties.TryGetValue(propertyName, out object value) ? value : throw new ManagementException("Not found");
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
         internal ManagementObjectCollection(List<ManagementObject> objects) { _objects = objects; }
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+        public void Dispose() { } // holds no handle here
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _queryString;
 
         public ManagementObjectSearcher(string queryString) { _queryString = queryString; }
+        public void Dispose() { } // holds no connection here
 
         public ManagementObjectCollection Get()
         {

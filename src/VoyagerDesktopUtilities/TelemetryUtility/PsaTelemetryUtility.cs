@@ -83,7 +83,8 @@ namespace VoyagerDesktopUtilities.TelemetryUtility
                 {
                     return "";
                 }
-                return Process.GetProcessById((int)processId).MainModule.FileName ?? "";
+                using Process process = Process.GetProcessById((int)processId);
+                return process.MainModule.FileName ?? "";
             }
             catch (Exception)
             {

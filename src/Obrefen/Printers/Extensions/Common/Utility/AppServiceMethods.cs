@@ -712,6 +712,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
             }
 
+            Process[] processes = new Process[0];
             try
             {
                 if (string.IsNullOrEmpty(clientAppVersion))
@@ -719,7 +720,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                     string clientAppFilespecToolsHopefully = Path.GetFileNameWithoutExtension(srcAppName);
 
                     // NOTE: GetProcessesByName() takes the process name, i.e. the file name without extension, not a filespec
-                    Process[] processes = Process.GetProcessesByName(clientAppFilespecToolsHopefully);
+                    processes = Process.GetProcessesByName(clientAppFilespecToolsHopefully);
 
                     foreach (Process process in processes)
                     {
@@ -757,6 +758,13 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             catch
             {
 
+            }
+            finally
+            {
+                foreach (Process process in processes)
+                {
+                    process.Dispose();
+                }
             }
 
             // Fall back to the PDL guess when no client app filespec could be determined

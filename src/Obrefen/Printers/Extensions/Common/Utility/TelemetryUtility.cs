@@ -354,8 +354,8 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             try
             {
                 // Get UUID information for the OS
-                var osuuid = new ManagementObjectSearcher("SELECT UUID, IdentifyingNumber FROM Win32_ComputerSystemProduct");
-                var collection = osuuid.Get();
+                using var osuuid = new ManagementObjectSearcher("SELECT UUID, IdentifyingNumber FROM Win32_ComputerSystemProduct");
+                using var collection = osuuid.Get();
                 ManagementObject mo = null;
                 foreach (ManagementObject objectItem in collection)
                 {
