@@ -294,7 +294,7 @@ namespace BrabeVik.PrintHelper
                     // First create the AppServiceResponse (which is a ValueSet)
                     // and because it succeeded, create a linked portion if the response values are also included
                     ValueSet valueSet = functionDescription.ToValueSet();
-                    valueSet["Status"] = "Succeeded";
+                    valueSet[AppServiceMethods.keyStatus] = AppServiceMethods.valStatusSucceeded;
 
                     printHelperPacketHeader.IsRequest = false;
                     // The header object is reused from the request. Its direction and final-packet
@@ -310,23 +310,23 @@ namespace BrabeVik.PrintHelper
                     printHelperPacketHeader.IsRequest = false;
                     printHelperPacketHeader.IsFinalResponsePacket = true;
 
-                    valueSetResponse["Status"] = "Failed";
-                    valueSetResponse["ExceptionMessage"] = exceptionMessage;
-                    valueSetResponse["ExceptionType"] = exceptionType;
-                    valueSetResponse["ExceptionHResult"] = exceptionHResult;
-                    valueSetResponse["ExceptionSource"] = exceptionSource;
-                    valueSetResponse["ExceptionTargetSite"] = exceptionTargetSite;
-                    valueSetResponse["ExceptionStackTrace"] = exceptionStackTrace;
+                    valueSetResponse[AppServiceMethods.keyStatus] = AppServiceMethods.valStatusFailed;
+                    valueSetResponse[AppServiceMethods.keyExceptionMessage] = exceptionMessage;
+                    valueSetResponse[AppServiceMethods.keyExceptionType] = exceptionType;
+                    valueSetResponse[AppServiceMethods.keyExceptionHResult] = exceptionHResult;
+                    valueSetResponse[AppServiceMethods.keyExceptionSource] = exceptionSource;
+                    valueSetResponse[AppServiceMethods.keyExceptionTargetSite] = exceptionTargetSite;
+                    valueSetResponse[AppServiceMethods.keyExceptionStackTrace] = exceptionStackTrace;
                     // The inner exception fields are only added when an inner exception supplied a
                     // non-empty message.
                     if (!string.IsNullOrEmpty(innerExceptionMessage))
                     {
-                        valueSetResponse["InnerExceptionMessage"] = innerExceptionMessage;
-                        valueSetResponse["InnerExceptionType"] = innerExceptionType;
-                        valueSetResponse["InnerExceptionHResult"] = innerExceptionHResult;
-                        valueSetResponse["InnerExceptionSource"] = innerExceptionSource;
-                        valueSetResponse["InnerExceptionTargetSite"] = innerExceptionTargetSite;
-                        valueSetResponse["InnerExceptionStackTrace"] = innerExceptionStackTrace;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionMessage] = innerExceptionMessage;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionType] = innerExceptionType;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionHResult] = innerExceptionHResult;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionSource] = innerExceptionSource;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionTargetSite] = innerExceptionTargetSite;
+                        valueSetResponse[AppServiceMethods.keyInnerExceptionStackTrace] = innerExceptionStackTrace;
                     }
                     printHelperNamedPipeClient.SendMessageValueSet(printHelperPacketHeader, valueSetResponse);
                 }

@@ -727,7 +727,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         FileVersionInfo ver = process.MainModule.FileVersionInfo;
 
                         // Let's update these if they didn't get updated before...
-                        if (clientAppFilespec == "unknown-application" && process.MainModule.FileName != null && !string.IsNullOrEmpty(process.MainModule.FileName))
+                        if (clientAppFilespec == PsaTelemetryUtility.UnknownApplication && process.MainModule.FileName != null && !string.IsNullOrEmpty(process.MainModule.FileName))
                         {
                             clientAppFilespec = process.MainModule.FileName;
                         }
