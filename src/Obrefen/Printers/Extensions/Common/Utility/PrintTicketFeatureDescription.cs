@@ -90,7 +90,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                   return "http://schemas.microsoft.com/windows/2013/12/printing/printschemakeywordsv12";
                }
          }
-         ObrefenDebug.Assert(false, "Unreachable", "false", 106, "GetNamespace", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\PrintTicketFeatureDescription.cs");
+         ObrefenDebug.Assert(false, "Unreachable");
          return "";
       }
 

@@ -97,9 +97,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             {
                _loggingUtil.Assert(((featureDescription.AbstractFeature == AbstractPrintTicketFeature.E_PT_Passcode) ||
                                     (featureDescription.AbstractFeature == AbstractPrintTicketFeature.E_PT_PasscodeString)),
-                                    "Unexpectedly exiting due to the lack of support for v1.1 PrintTicket namespace in the PrintTicket for this feature: " + featureDescription.FeatureName,
-                                    "(featureDescription.AbstractFeature == AbstractPrintTicketFeature.E_PT_Passcode) || (featureDescription.AbstractFeature == AbstractPrintTicketFeature.E_PT_PasscodeString)",  
-                                    123, "IsSupportedPrintTicketFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                                    "Unexpectedly exiting due to the lack of support for v1.1 PrintTicket namespace in the PrintTicket for this feature: " + featureDescription.FeatureName);
                return false;
             }
          }
@@ -143,8 +141,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                bool fNupFullySupported = fNupSupported && fNumOptionsGtZero;
                if(!fNupFullySupported)
                {
-                  _loggingUtil.DbgLogErr("JobNUpAllDocumentsContiguously is missing from the PrintCapabilities XML. This happens when the OS hasn't finshed installing a newly added printer when XML Config processing is triggered. Other errors are likely to appear.",
-                                         188, "IsSupportedPrintTicketFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                  _loggingUtil.DbgLogErr("JobNUpAllDocumentsContiguously is missing from the PrintCapabilities XML. This happens when the OS hasn't finshed installing a newly added printer when XML Config processing is triggered. Other errors are likely to appear.");
                }
                return fNupFullySupported;
             }
@@ -170,8 +167,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             }
             default:
             {
-               _loggingUtil.Assert(false, "Unexpected feature: " + sPrintTicketFeatureName, 
-                                   "false", 224, "IsSupportedPrintTicketFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+               _loggingUtil.Assert(false, "Unexpected feature: " + sPrintTicketFeatureName);
                return false;
             }
          }
@@ -194,8 +190,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          PrintTicketFeatureDescription featureDescription = GetFeatureDescriptionForFeatureEnum(eAbstractFeature);
          if(featureDescription == null)
          {
-            _loggingUtil.Unreachable(string.Format("No FeatureDescription for {0}!", eAbstractFeature),
-                                      245, "GetFeatureName", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+            _loggingUtil.Unreachable(string.Format("No FeatureDescription for {0}!", eAbstractFeature));
             return "";
          }
          return featureDescription.FeatureName;
@@ -216,8 +211,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          if(sPrintTicketFeatureName != "JobCopiesAllDocuments")
          {
             _loggingUtil.Assert(false,
-                                 "Attempting to get value for unsupported feature: " + sPrintTicketFeatureName,
-                                 "false", 264, "GetCurrentValueIntegerFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                                 "Attempting to get value for unsupported feature: " + sPrintTicketFeatureName);
          }
          else
          {
@@ -228,16 +222,14 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                if(String.IsNullOrEmpty(sCopies))
                {
                   _loggingUtil.Assert(false,
-                                       "XML PrintTicket's JobCopiesAllDocuments doesn't have a value!",
-                                       "false", 274, "GetCurrentValueIntegerFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                                       "XML PrintTicket's JobCopiesAllDocuments doesn't have a value!");
                }
                else
                {
                   int iCopies = 0;
                   bool fGotCopies = Int32.TryParse(sCopies, out iCopies);
                   _loggingUtil.Assert(fGotCopies,
-                                       "XML PrintTicket's JobCopiesAllDocuments string value failed to parse into integer: " + sCopies,
-                                       "fGotCopies", 280, "GetCurrentValueIntegerFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                                       "XML PrintTicket's JobCopiesAllDocuments string value failed to parse into integer: " + sCopies);
 
                   return iCopies;
                }
@@ -295,8 +287,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             }                                                
             default:
             {
-               _loggingUtil.Unreachable(string.Format("Unhandled feature: {0}", featureDescription.AbstractFeature),
-                                         333, "GetCurrentValueOptionFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+               _loggingUtil.Unreachable(string.Format("Unhandled feature: {0}", featureDescription.AbstractFeature));
                break;
             }
          }
@@ -308,8 +299,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          {
             sSelectedPrintTicketOption = PrintTicketCommon.GetCurrentValueAsString(GetPrintTicketAsXmlXElement(), featureDescription.FeatureName, featureDescription.Namespace, featureDescription.CurrentValueNodeType);
             _loggingUtil.Assert(sSelectedPrintTicketOption != null,
-                                 "Value returned by System.Printing.PrintTicket method is 'unknown', which probably means that we need to implement code to look it up. Couldn't get the value as a string by parsing the XML either.",
-                                 "sSelectedPrintTicketOption != null", 350, "GetCurrentValueOptionFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+                                 "Value returned by System.Printing.PrintTicket method is 'unknown', which probably means that we need to implement code to look it up. Couldn't get the value as a string by parsing the XML either.");
             if(sSelectedPrintTicketOption == null)
             {
                sSelectedPrintTicketOption = "";
@@ -374,7 +364,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                }
             }
 
-            _loggingUtil.Unreachable("Failed to find the maximum copies value in the PrintTicket XML", 399, "GetRangeCapability", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+            _loggingUtil.Unreachable("Failed to find the maximum copies value in the PrintTicket XML");
             // Any failure to find the node or its MaxValue returns a 0..0 range rather than
             // throwing.
             return new RangeCapabilityWRT() { iMin = 0, iMax = 0 }; // Belt and suspenders
@@ -385,7 +375,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          }
          else
          {
-            _loggingUtil.Unreachable("Attempting to get range capability for unsupported feature: " + sPrintTicketFeatureName, 408, "GetRangeCapability", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+            _loggingUtil.Unreachable("Attempting to get range capability for unsupported feature: " + sPrintTicketFeatureName);
          }
 
          return new RangeCapabilityWRT() { iMin = 0, iMax = 0 }; // Belt and suspenders
@@ -411,7 +401,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
       {
          if(sPrintTicketFeatureName != "JobCopiesAllDocuments")
          {
-            _loggingUtil.Unreachable("Attempting to set value for unsupported feature " + sPrintTicketFeatureName, 427, "SetCurrentValueIntegerFeature", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+            _loggingUtil.Unreachable("Attempting to set value for unsupported feature " + sPrintTicketFeatureName);
          }
          else
          {
@@ -620,8 +610,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             }
             catch(Exception e)
             {
-               _loggingUtil.Unreachable(       "Unable to load capabilities XML: " + e.Message + "\n\n" + _sPrintCapabilitiesXml,
-                                          662, "GetPrintCapabilitiesAsXmlDocument", "D:\\Build\\V4Branch\\9.99\\Free\\src\\VoyagerCommonSource\\PrintTicketUtilities\\XmlOnlyPrintTicket.cs");
+               _loggingUtil.Unreachable(       "Unable to load capabilities XML: " + e.Message + "\n\n" + _sPrintCapabilitiesXml);
                _XDocCapabilities = null;
             }
          }
