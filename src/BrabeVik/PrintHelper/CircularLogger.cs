@@ -370,7 +370,7 @@ namespace BrabeVik.PrintHelper
 
                             // The second argument true appends to the file. The file is opened and
                             // closed on every write, so no handle stays open between calls.
-                            using (System.IO.StreamWriter fs = (StreamWriter)(new StreamWriter(_logFilePath, true)))
+                            using (System.IO.StreamWriter fs = new StreamWriter(_logFilePath, true))
                             {
                                 Console.WriteLine(msg);
 

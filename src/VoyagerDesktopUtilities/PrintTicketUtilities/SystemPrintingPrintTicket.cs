@@ -516,7 +516,7 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
             //
             if (featureDescription.Namespace == PrintTicketNamespace.PSKV11)
             {
-                XNamespace psf11Namespace = (XNamespace)PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
+                XNamespace psf11Namespace = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
                 string prefix = this.GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(psf11Namespace);
 
                 if (null == prefix)

@@ -627,10 +627,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             {
                 var cert = CacUtility.GetCurrentUserCertificateFromSmartCard();
                 userName = cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.UpnName, false);
-                var _findpos = userName.ToString().IndexOf("@");
+                var _findpos = userName.IndexOf("@");
                 if (_findpos > 0)
                 {
-                    userName = userName.ToString().Substring(0, _findpos);
+                    userName = userName.Substring(0, _findpos);
                 }
 
                 domainName = CacUtility.GetSubjectDomainNameComponent(cert);

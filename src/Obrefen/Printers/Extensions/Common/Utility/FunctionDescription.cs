@@ -80,11 +80,11 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 			int i = 0;
 			foreach (var retv in Returns)
 			{
-				string namestr = string.Format(string.Format("Return{0}_Name", i));
+				string namestr = string.Format("Return{0}_Name", i);
 				valueSet.Add(namestr, retv.Value.Name); //name
-				namestr = string.Format(string.Format("Return{0}_Value", i));
+				namestr = string.Format("Return{0}_Value", i);
 				valueSet.Add(namestr, retv.Value.Value); //value 
-				namestr = string.Format(string.Format("Return{0}_Type", i));
+				namestr = string.Format("Return{0}_Type", i);
 				valueSet.Add(namestr, retv.Value.TypeName); //type 
 				i++;
 			}
@@ -93,11 +93,11 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 			i = 0;
 			foreach (var retv in Args)
 			{
-				string namestr = string.Format(string.Format("Arg{0}_Name", i));
+				string namestr = string.Format("Arg{0}_Name", i);
 				valueSet.Add(namestr, retv.Value.Name); //name
-				namestr = string.Format(string.Format("Arg{0}_Value", i));
+				namestr = string.Format("Arg{0}_Value", i);
 				valueSet.Add(namestr, retv.Value.Value); //value 
-				namestr = string.Format(string.Format("Arg{0}_Type", i));
+				namestr = string.Format("Arg{0}_Type", i);
 				valueSet.Add(namestr, retv.Value.TypeName); //type 
 				i++;
 			}
@@ -120,11 +120,11 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 				int i = 0;
 				while (i < nret)
 				{
-					string namestr = string.Format(string.Format("Return{0}_Name", i));
+					string namestr = string.Format("Return{0}_Name", i);
 					string retname = values[namestr].ToString();
-					namestr = string.Format(string.Format("Return{0}_Value", i));
+					namestr = string.Format("Return{0}_Value", i);
 					object retval = values[namestr];
-					namestr = string.Format(string.Format("Return{0}_Type", i));
+					namestr = string.Format("Return{0}_Type", i);
 					// The type string is read but not used; the type is taken again from the
 					// received value.
 					string typestring = values[namestr].ToString();
@@ -139,11 +139,11 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 				int i = 0;
 				while (i < narg)
 				{
-					string namestr = string.Format(string.Format("Arg{0}_Name", i));
+					string namestr = string.Format("Arg{0}_Name", i);
 					string argname = values[namestr].ToString();
-					namestr = string.Format(string.Format("Arg{0}_Value", i));
+					namestr = string.Format("Arg{0}_Value", i);
 					object argval = values[namestr];
-					namestr = string.Format(string.Format("Arg{0}_Type", i));
+					namestr = string.Format("Arg{0}_Type", i);
 					string typestring = values[namestr].ToString();
 					Parameter fdarg = new Parameter(argname, argval);
 					fd.Args.Add(argname, fdarg);

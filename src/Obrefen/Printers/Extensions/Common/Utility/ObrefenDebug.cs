@@ -191,7 +191,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
                 if (e.StackTrace != null)
                 {
-                    sStackTraceMessage += " Stack Trace: " + e.StackTrace.ToString();
+                    sStackTraceMessage += " Stack Trace: " + e.StackTrace;
                 }
 
                 if (e.InnerException != null)
@@ -200,7 +200,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
                     if (e.InnerException.StackTrace != null)
                     {
-                        sStackTraceMessage += "\n\nInner Exception Stack Trace:\n\n" + e.InnerException.StackTrace.ToString();
+                        sStackTraceMessage += "\n\nInner Exception Stack Trace:\n\n" + e.InnerException.StackTrace;
                     }
                 }
             }

@@ -165,13 +165,13 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                             	fMinLengthFound = true;
                             	// int.Parse takes the whole text of the node, child text included,
                             	// and throws on any value that is not numeric.
-                            	iMinLength = int.Parse(potentialJobPasscodeStringMinMaxChildNode.Value.ToString());
+                            	iMinLength = int.Parse(potentialJobPasscodeStringMinMaxChildNode.Value);
                             	
                             }
                             else if ((string)potentialJobPasscodeStringMinMaxChildNode.Attribute("name") == "psf:MaxLength")
                             {
                                 fMaxLengthFound = true;
-                                iMaxLength = int.Parse(potentialJobPasscodeStringMinMaxChildNode.Value.ToString());
+                                iMaxLength = int.Parse(potentialJobPasscodeStringMinMaxChildNode.Value);
                             }
 
                             if (fMinLengthFound && fMaxLengthFound)

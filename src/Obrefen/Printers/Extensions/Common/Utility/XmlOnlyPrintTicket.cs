@@ -91,7 +91,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
          // other feature trips the assertion and reports unsupported.
          if(featureDescription.Namespace == PrintTicketNamespace.PSKV11)
          {
-            XNamespace namespaceFromCapabilities        = (XNamespace)PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11); // HACK: Type cast
+            XNamespace namespaceFromCapabilities        = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
             string     psdKeywordsNsPrefixInCapabilities = GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(namespaceFromCapabilities);
             if(psdKeywordsNsPrefixInCapabilities == null)
             {
@@ -333,7 +333,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                // The capability name attribute is compared as "prefix:FeatureName", so the prefix
                // is whatever the capabilities document declares for the feature's namespace, not a
                // fixed string.
-               XNamespace namespaceFromFeatureDescription  = (XNamespace)PrintTicketFeatureDescription.GetNamespace(featureDescription.Namespace); // HACK: Type cast
+               XNamespace namespaceFromFeatureDescription  = PrintTicketFeatureDescription.GetNamespace(featureDescription.Namespace);
                string     nsPrefixInCapabilities           = GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(namespaceFromFeatureDescription);
 
                var query = GetPrintCapabilitiesAsXmlDocument().Root.Elements();
@@ -344,7 +344,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                   {
                      // The MaxValue property is named in the framework (PSF) namespace, so its
                      // prefix is looked up separately from the feature's own prefix.
-                     XNamespace            namespaceForRangeCapabilityNode     = (XNamespace)PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSF); // HACK: Type Cast
+                     XNamespace            namespaceForRangeCapabilityNode     = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSF);
                      string                sPrefixInCapabilitiesRangeNamespace = GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(namespaceForRangeCapabilityNode);
 
 
@@ -356,7 +356,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         {
                            // Int32.Parse throws on a non-numeric MaxValue; this is not caught
                            // here.
-                           iMaxPosCopies = Int32.Parse(elem.Value.ToString());
+                           iMaxPosCopies = Int32.Parse(elem.Value);
                            return new RangeCapabilityWRT() { iMin = 1, iMax = iMaxPosCopies };
                         }
                      }

@@ -314,7 +314,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility
         public DateTime _timestampLastCacheUpdate = DateTime.MinValue;
         public string _cachedOriginalUserDefaultPrintTicketXml = "";
 
-        internal static int OriginalUserDefaultPrintTicketCacheInfoVersionIdentifierValue = ( int ) 1;
+        internal static int OriginalUserDefaultPrintTicketCacheInfoVersionIdentifierValue = 1;
 
         public override bool IsStale()
         {

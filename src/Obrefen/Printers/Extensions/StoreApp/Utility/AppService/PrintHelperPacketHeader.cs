@@ -90,7 +90,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
 
         public static byte SIGNATURE_BYTE()
         {
-            return (byte)0x78;
+            return 0x78;
         }
 
         public static int GetHeaderDataSize()
