@@ -516,8 +516,8 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
             //
             if (featureDescription.Namespace == PrintTicketNamespace.PSKV11)
             {
-                XNamespace psf11Namespace = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
-                string prefix = this.GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(psf11Namespace);
+                XNamespace pskv11Namespace = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
+                string prefix = this.GetPrintCapabilitiesAsXmlDocument().Root.GetPrefixOfNamespace(pskv11Namespace);
 
                 if (null == prefix)
                 {
@@ -1162,9 +1162,7 @@ namespace VoyagerDesktopUtilities.PrintTicketUtilities
 
         public XElement GetPrintCapabilitiesAsXml()
         {
-            XElement xmlStream = XElement.Load(_printQueue.GetPrintCapabilitiesAsXml());
-
-            return xmlStream;
+            return XElement.Load(_printQueue.GetPrintCapabilitiesAsXml());
         }
 
         // Easier to use with our purely XML based implementation.  Might also

@@ -8,9 +8,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
     {
         public static PrintTicketFeatureDescription GetFeatureDescriptionForFeatureName(String sFeature)
         {
-            PrintTicketFeatureDescription eFeatureDescription = PrintTicketCommon.GetFeatureDescriptionForFeatureName(sFeature, AbstractPrintTicketForUseWithAppAndDriverType.E_PT_USE_WITH_IPP_OR_UNIVERSAL_PRINT_CLASS_DRIVERS);
+            PrintTicketFeatureDescription featureDescription = PrintTicketCommon.GetFeatureDescriptionForFeatureName(sFeature, AbstractPrintTicketForUseWithAppAndDriverType.E_PT_USE_WITH_IPP_OR_UNIVERSAL_PRINT_CLASS_DRIVERS);
 
-            return eFeatureDescription;
+            return featureDescription;
         }
 
         public static string GetCapabilityNodeTypeStringFromEnum(AbstractPrintTicketCapabilityNodeType eNodeType)

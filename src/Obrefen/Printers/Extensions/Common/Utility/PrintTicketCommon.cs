@@ -115,17 +115,17 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             var capabilityNodeTypeString = GetCapabilityNodeTypeStringFromEnum(featureDescription.CapabilityNodeType);
             // Reading .Value on the name attribute throws for any capability node without one, so
             // this method assumes every node of this type is named.
-            var fooPassCapabilityElements = printCapabilitiesAsXDocument.Descendants(nsPsf + capabilityNodeTypeString)
+            var capabilityElements = printCapabilitiesAsXDocument.Descendants(nsPsf + capabilityNodeTypeString)
                 .Where(a => a.Attribute("name").Value == sFeaturePrefix + ":" + featureDescription.FeatureName);
-            if (fooPassCapabilityElements != null && fooPassCapabilityElements.Count() > 0)
+            if (capabilityElements != null && capabilityElements.Count() > 0)
             {
-                var barPassCapabilityParameterDefProperties = fooPassCapabilityElements.First().Elements(nsPsf + "Property")
+                var displayNameProperties = capabilityElements.First().Elements(nsPsf + "Property")
                     .Where(a => a.Attribute("name").Value == "psk:DisplayName");
-                if (barPassCapabilityParameterDefProperties != null && barPassCapabilityParameterDefProperties.Count() > 0)
+                if (displayNameProperties != null && displayNameProperties.Count() > 0)
                 {
-                    var displayNamePropertyAProperty = barPassCapabilityParameterDefProperties.First();
+                    var displayNameProperty = displayNameProperties.First();
                     // Throws if the DisplayName property has no Value child.
-                    string sFeatureDescription = displayNamePropertyAProperty.Element(nsPsf + "Value").Value;
+                    string sFeatureDescription = displayNameProperty.Element(nsPsf + "Value").Value;
                     return sFeatureDescription;
                 }
             }
@@ -149,16 +149,16 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             {
                 XNamespace nsPskv11 = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSKV11);
                 string sFeaturePrefix = printCapabilitiesAsXDocument.Root.GetPrefixOfNamespace(nsPskv11);
-                IEnumerable<XElement> printetCapabilitiesXElements = printCapabilitiesAsXDocument.Root.Elements();
-                foreach (var printetCapabilitiesXElement in printetCapabilitiesXElements)
+                IEnumerable<XElement> printCapabilitiesXElements = printCapabilitiesAsXDocument.Root.Elements();
+                foreach (var printCapabilitiesXElement in printCapabilitiesXElements)
                 {
-                    if ((string)printetCapabilitiesXElement.Attribute("name") == sFeaturePrefix + ":" + "JobPasscodeString")
+                    if ((string)printCapabilitiesXElement.Attribute("name") == sFeaturePrefix + ":" + "JobPasscodeString")
                     {
                         bool fMaxLengthFound = false;
                         bool fMinLengthFound = false;
                         int iMaxLength = 0;
                         int iMinLength = 0;
-                        foreach (XElement potentialJobPasscodeStringMinMaxChildNode in printetCapabilitiesXElement.Elements())
+                        foreach (XElement potentialJobPasscodeStringMinMaxChildNode in printCapabilitiesXElement.Elements())
                         {
                             if ((string)potentialJobPasscodeStringMinMaxChildNode.Attribute("name") == "psf:MinLength")
                             {
@@ -777,8 +777,8 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                         XElement tempValue1 = new XElement(nsPsf + "Value", iHeightInMicrons.ToString());
                         tempValue1.Add(xAttrTypeInteger);
                         XElement tempScoredProperty1 = new XElement(nsPsf + "ScoredProperty", tempValue1);
-                        XAttribute newAWP1 = new XAttribute("name", "psk:MediaSizeHeight");
-                        tempScoredProperty1.Add(newAWP1);
+                        XAttribute xAttrNameHeight = new XAttribute("name", "psk:MediaSizeHeight");
+                        tempScoredProperty1.Add(xAttrNameHeight);
 
 
                         // The new ScoredProperty nodes are appended to the first matching Option
@@ -1023,10 +1023,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                             // true here and then adds fresh width and height when it has them.
                             if (sFeatureName == "PageMediaSize" && fStripScoredPropertyPageSizeParametersOut == true)
                             {
-                                var neeedsDeleting = result.Elements();
-                                if (neeedsDeleting != null && neeedsDeleting.Count() != 0)
+                                var needsDeleting = result.Elements();
+                                if (needsDeleting != null && needsDeleting.Count() != 0)
                                 {
-                                    neeedsDeleting.Remove();
+                                    needsDeleting.Remove();
                                 }
                             }
                         }
@@ -1104,17 +1104,17 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         private static System.Tuple<string, string, PrintTicketNamespace, string, PrintSchemaConstrainedSetting, uint, uint> ParseCapabilityInformationForAnOption(XElement ticketRootXElement, PrintTicketFeatureDescription featureDescription, XElement optionElement, AbstractPrintTicketForUseWithAppAndDriverType _eForUseWithAppAndDriverType)
         {
             XNamespace nsPsf = PrintTicketFeatureDescription.GetNamespace(PrintTicketNamespace.PSF); ;
-            string sEnumeratedPlatformStringToGetConstient = "";
+            string sEnumeratedPlatformStringToGetConstituents = "";
             // An option can name its value in a name attribute or, lacking one, in the Value of
             // its first ScoredProperty; any other shape returns a null tuple. The two callers
             // above read the tuple items without checking for null, so that case throws.
             if (optionElement.Attribute("name") != null)
             {
-                sEnumeratedPlatformStringToGetConstient = optionElement.Attribute("name").Value;
+                sEnumeratedPlatformStringToGetConstituents = optionElement.Attribute("name").Value;
             }
             else if (optionElement.Element(nsPsf + "ScoredProperty") != null)
             {
-                sEnumeratedPlatformStringToGetConstient = optionElement.Element(nsPsf + "ScoredProperty").Element(nsPsf + "Value").Value;
+                sEnumeratedPlatformStringToGetConstituents = optionElement.Element(nsPsf + "ScoredProperty").Element(nsPsf + "Value").Value;
             }
             else
             {
@@ -1125,7 +1125,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             var eNamespace = PrintTicketNamespace.Unknown;
             var sNamespace = "";
             string sName = "";
-            SplitNameIntoNamespaceAndValue(sEnumeratedPlatformStringToGetConstient, ref eNamespace, ref sNamespace, ref sName);
+            SplitNameIntoNamespaceAndValue(sEnumeratedPlatformStringToGetConstituents, ref eNamespace, ref sNamespace, ref sName);
 
             string sXmlSchemaInstanceUri = "";
             if (sNamespace.Length > 0)
@@ -1178,19 +1178,19 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 // number makes Convert.ToUInt32 throw.
                 if (widthNodesWithMediaSizeWidth != null && widthNodesWithMediaSizeWidth.Count() == 1)
                 {
-                    var widthGis = widthNodesWithMediaSizeWidth.First();
-                    uiWidth = Convert.ToUInt32(widthGis.Value);
+                    var widthNode = widthNodesWithMediaSizeWidth.First();
+                    uiWidth = Convert.ToUInt32(widthNode.Value);
                 }
 
-                var widthNodesWithMediaSizeHeight = optionElement.Descendants()
+                var heightNodesWithMediaSizeHeight = optionElement.Descendants()
                     .SelectMany(child => child.Attributes(), (child, attribute) => new { child, attribute })
                     .Where(a => a.attribute.Value == "psk:MediaSizeHeight")
                     .Select(a => a.child.Element(nsPsf + "Value"));
 
-                if (widthNodesWithMediaSizeHeight != null && widthNodesWithMediaSizeHeight.Count() == 1)
+                if (heightNodesWithMediaSizeHeight != null && heightNodesWithMediaSizeHeight.Count() == 1)
                 {
-                    var innerWidthGis = widthNodesWithMediaSizeHeight.First();
-                    uiHeight = Convert.ToUInt32(innerWidthGis.Value);
+                    var heightNode = heightNodesWithMediaSizeHeight.First();
+                    uiHeight = Convert.ToUInt32(heightNode.Value);
                 }
             }
             return new System.Tuple<string, string, PrintTicketNamespace, string, PrintSchemaConstrainedSetting, uint, uint>
