@@ -20,10 +20,10 @@ namespace BrabeVik.PrintHelper
         {
             using (HashAlgorithm hashAlgorithm = new SHA256CryptoServiceProvider())
             {
-                byte[] hashByes = hashAlgorithm.ComputeHash(bytesToHash);
+                byte[] hashBytes = hashAlgorithm.ComputeHash(bytesToHash);
                 byte[] neededHashBytes = new byte[16];
                 // Changing the 16-byte length or the offset changes every stored hash.
-                Buffer.BlockCopy(hashByes, 0, neededHashBytes, 0, 16);
+                Buffer.BlockCopy(hashBytes, 0, neededHashBytes, 0, 16);
                 return BitConverter.ToString(neededHashBytes);
             }
         }
@@ -36,9 +36,9 @@ namespace BrabeVik.PrintHelper
         {
             using (HashAlgorithm hashAlgorithm = new SHA256CryptoServiceProvider())
             {
-                byte[] hashByes = hashAlgorithm.ComputeHash(streamToHash);
+                byte[] hashBytes = hashAlgorithm.ComputeHash(streamToHash);
                 byte[] neededHashBytes = new byte[16];
-                Buffer.BlockCopy(hashByes, 0, neededHashBytes, 0, 16);
+                Buffer.BlockCopy(hashBytes, 0, neededHashBytes, 0, 16);
                 return BitConverter.ToString(neededHashBytes);
             }
         }
@@ -53,9 +53,9 @@ namespace BrabeVik.PrintHelper
         {
             using (HashAlgorithm hashAlgorithm = new SHA256CryptoServiceProvider())
             {
-                byte[] hashByes = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(stringToHash));
+                byte[] hashBytes = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(stringToHash));
                 byte[] neededHashBytes = new byte[16];
-                Buffer.BlockCopy(hashByes, 0, neededHashBytes, 0, 16);
+                Buffer.BlockCopy(hashBytes, 0, neededHashBytes, 0, 16);
                 //As the BitConverter convert method is likely to change in the future libraries, we use guid.ToString() as our basis for a Persistent Hash string.
                 Guid persistentGuid = new Guid(neededHashBytes);
                 // Invariant culture and upper-casing keep the text identical across machines and

@@ -717,10 +717,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             {
                 if (string.IsNullOrEmpty(clientAppVersion))
                 {
-                    string clientAppFilespecToolsHopefully = Path.GetFileNameWithoutExtension(srcAppName);
+                    string clientAppProcessName = Path.GetFileNameWithoutExtension(srcAppName);
 
                     // NOTE: GetProcessesByName() takes the process name, i.e. the file name without extension, not a filespec
-                    processes = Process.GetProcessesByName(clientAppFilespecToolsHopefully);
+                    processes = Process.GetProcessesByName(clientAppProcessName);
 
                     foreach (Process process in processes)
                     {
@@ -1019,7 +1019,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         private delegate int EnumerateFormsDatabaseDelegate([MarshalAs(UnmanagedType.LPWStr), In] string sPrinterName,
                                                                 [MarshalAs(UnmanagedType.Bool), In] bool bIncludeBuiltInForms,
                                                                 [MarshalAs(UnmanagedType.Bool), In] bool bIncludePrinterForms,
-                                                                [MarshalAs(UnmanagedType.LPWStr), Out] out string formDataXmly,
+                                                                [MarshalAs(UnmanagedType.LPWStr), Out] out string formDataXml,
                                                                 out uint sizeInCharsOut);
 
         private delegate int GetMultiplePrinterIpOrHostNameAndPortMonitorNameAndSnmpReadCommunityNameStandardMethodDelegate([In][MarshalAs(UnmanagedType.LPWStr)]string sPrinterNames,
@@ -1028,7 +1028,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                                                                                                                                 [In] bool fIgnoreManualOverrides);
 
        private delegate uint GetPageLevelPrintTicketsFromXpsSpoolFileForJobCurrentlyBeingRenderedByPsaDelegate([MarshalAs(UnmanagedType.LPWStr), In]string sPrinterName,
-                                                                                                                [MarshalAs(UnmanagedType.LPWStr), In] string sOuputFileFullPath);
+                                                                                                                [MarshalAs(UnmanagedType.LPWStr), In] string sOutputFileFullPath);
 
         private delegate int GetPrinterIpOrHostNameAndSnmpReadCommunityNameStandardMethodDelegate(    [MarshalAs(UnmanagedType.LPWStr), In] string sPrinterName,
                                                                                                     [MarshalAs(UnmanagedType.LPWStr), Out] StringBuilder szIpOrHostNameOut_cch256,

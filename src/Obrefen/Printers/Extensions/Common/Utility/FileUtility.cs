@@ -252,8 +252,8 @@ namespace Obrefen.Printers.Extensions.Common.Utility
             List<StorageFile> listOfFiles = new List<StorageFile>();
             try
             {
-                var aray = await folderToSearch.GetFilesAsync();
-                listOfFiles = new List<StorageFile>(aray);
+                var listOfAllFiles = await folderToSearch.GetFilesAsync();
+                listOfFiles = new List<StorageFile>(listOfAllFiles);
             }
             catch (Exception e)
             {

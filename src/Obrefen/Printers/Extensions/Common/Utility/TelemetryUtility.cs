@@ -202,11 +202,11 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                     // value, or any exception while reading, leaves the setting treated as "on".
                     using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser,
                         Microsoft.Win32.RegistryView.Registry64))
-                    using (var hklmEx64 = baseKey?.OpenSubKey(@"Software\Classes\Local Settings\Printers\PropertyBags\Manufacturers\Obrefen"))
+                    using (var hkcuEx64 = baseKey?.OpenSubKey(@"Software\Classes\Local Settings\Printers\PropertyBags\Manufacturers\Obrefen"))
                     {
                         // A registry value that is not a string makes this cast throw, and the
                         // empty catch below then treats telemetry as allowed.
-                        regTelemetryString = (string)hklmEx64?.GetValue("ShareDiagnosticDataUser", "on");
+                        regTelemetryString = (string)hkcuEx64?.GetValue("ShareDiagnosticDataUser", "on");
                     }
                 }
                 catch { }
@@ -494,14 +494,14 @@ namespace Obrefen.Printers.Extensions.Common.Utility
 
             // Each static trace uses a fresh instance so that operation_Id is added only to that
             // instance's common attributes and not to other events.
-            TelemetryUtility win = new TelemetryUtility();
+            TelemetryUtility telemetryUtility = new TelemetryUtility();
             // Set before the first send so the lazy common-attribute merge includes it in the
             // trace properties.
-            win._CommonAttributes["operation_Id"] = operationId.ToString();
+            telemetryUtility._CommonAttributes["operation_Id"] = operationId.ToString();
 
             string message = FormatMessageArgForTrace(operationId, e, optionalContextInfo);
             ObrefenDebug.Unreachable($"A failure has been detected, sending Telemetry Trace #{operationId}.");
-            win.TrackTraceIfAllowed(message, properties);
+            telemetryUtility.TrackTraceIfAllowed(message, properties);
         }
 
         /// <summary>
@@ -666,9 +666,9 @@ namespace Obrefen.Printers.Extensions.Common.Utility
                 // revision from high to low); bits 16-31 are the third part, e.g.
                 // 0x000A00004A610000 gives 0x4A61 = 19041. A value that does not parse as a ulong
                 // gives 0.
-                ulong minorVersion = (version & 0x00000000FFFF0000UL) >> 16;
+                ulong buildNumber = (version & 0x00000000FFFF0000UL) >> 16;
 
-                return minorVersion;
+                return buildNumber;
             }
             return 0;
         }

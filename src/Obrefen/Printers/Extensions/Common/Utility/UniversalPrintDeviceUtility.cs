@@ -11,8 +11,7 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         /// </summary>
         public static bool LooksLikeACloudPrinterUri(string uri)
         {
-            bool bIt = IpAddressUtility.LooksLikeACloudPrinterUri(uri);
-            return bIt;
+            return IpAddressUtility.LooksLikeACloudPrinterUri(uri);
         }
 
         /// <summary>

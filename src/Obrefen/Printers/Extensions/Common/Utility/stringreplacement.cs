@@ -12,10 +12,10 @@ namespace Obrefen.Printers.Extensions.Common.Utility
         string _sValueToReplaceItWith;
         public string ValueToReplaceItWith { get { return _sValueToReplaceItWith; } }
 
-        public StringReplacement(string s1, string s2) 
+        public StringReplacement(string sValueToReplace, string sValueToReplaceItWith) 
         {
-            _sValueToReplace = s1;
-            _sValueToReplaceItWith = s2;
+            _sValueToReplace = sValueToReplace;
+            _sValueToReplaceItWith = sValueToReplaceItWith;
         }
     }
 }

@@ -91,7 +91,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
         /// first key from 2 to 15 that this process registers. If none is free, the result stays 1
         /// and an assert fires.
         /// </summary>
-        public static int ClaimFirstAvailableInstanceNumberFromPool_MustCallFromMain(bool fReuseExistingStandaoneInstance = false)
+        public static int ClaimFirstAvailableInstanceNumberFromPool_MustCallFromMain(bool fReuseExistingStandaloneInstance = false)
         {
             _instanceNumberStatic = 1;
             bool succeeded = false;
@@ -114,7 +114,7 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
 
             try
             {
-                if (fReuseExistingStandaoneInstance)
+                if (fReuseExistingStandaloneInstance)
                 {
                     // In the case of "standalone" AirPrint only, we want to allow multiple client instances to connect to the same print task PPD\
                     // With Print Helper V1, it was quite simple. All the print task instances connected to and used the same PPD.

@@ -76,14 +76,14 @@ namespace Obrefen.Printers.Extensions.StoreApp.Utility.AppService
         /// </summary>
         public PrintHelperPacketHeader(int instanceNumber, int messageNumber, int messageSize,
             bool isRequest, int responsePacketNumber = 0,
-            bool isLastReasponse = false, string optionalStatusOrErrorMsg = "")
+            bool isLastResponse = false, string optionalStatusOrErrorMsg = "")
         {
             SignatureByte = SIGNATURE_BYTE();
             InstanceNumber = instanceNumber;
             MessageNumber = messageNumber;
             IsRequest = isRequest;
             ResponsePacketNumber = responsePacketNumber;
-            IsFinalResponsePacket = isLastReasponse;
+            IsFinalResponsePacket = isLastResponse;
             MessageSize = messageSize;
             OptionalStatusOrErrorMessage256CharsMax = optionalStatusOrErrorMsg;
         }
